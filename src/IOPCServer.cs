@@ -32,5 +32,10 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// certificate subject
         /// </summary>
         string CertificateSubject { get; }
+
+        /// <summary>
+        /// message security mode, as an OpcUaMessageSecurityMode value
+        /// </summary>
+        int OpcUaMessageSecurity { get; }
     }
 }

@@ -191,7 +191,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // EngineeringUnits
             if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaAnalogItem), Properties.EngineeringUnits))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     EUInformation info = dataValue.Value.UnboxExtensionObject<EUInformation>();
                     // Going through the property setter sets the modified bit, so the explicit
@@ -210,7 +210,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // EngineeringUnitsRange
             if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaAnalogItem), Properties.EngineeringUnitsRange))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     Range range = dataValue.Value.UnboxExtensionObject<Range>();
                     EngineeringUnitsRange = (range != null) ? new OpcUaRange(range.Low, range.High) : null;
@@ -230,7 +230,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // InstrumentRange
             if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaAnalogItem), Properties.InstrumentRange))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     Range range = dataValue.Value.UnboxExtensionObject<Range>();
                     InstrumentRange = (range != null) ? new OpcUaRange(range.Low, range.High) : null;

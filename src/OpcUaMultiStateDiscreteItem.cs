@@ -163,7 +163,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // EnumStrings
             if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaMultiStateDiscreteItem), Properties.EnumStrings))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     // The cast assumes the server returns an array of LocalizedText. Any other
                     // type throws here and is not caught in this method.
@@ -210,7 +210,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         internal override void VerifyWriteResult(WriteValue value, StatusCode statusCode)
         {
             // verify the EnumStrings
-            if (StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaMultiStateDiscreteItem), Properties.EnumStrings))
+            if (Opc.Ua.StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaMultiStateDiscreteItem), Properties.EnumStrings))
             {
                 // Only a good status clears the mark. A failed write leaves it set, so the next
                 // write call retries it.

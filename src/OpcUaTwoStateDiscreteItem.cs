@@ -153,7 +153,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.FalseState))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     // Going through the setter sets the flag, so it is cleared on the next line to
                     // mark the text as matching the server.
@@ -166,7 +166,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             }
             else if (PropertyDescriptor.Is(valueId.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.TrueState))
             {
-                if (StatusCode.IsGood(dataValue.StatusCode))
+                if (Opc.Ua.StatusCode.IsGood(dataValue.StatusCode))
                 {
                     TrueState = ((LocalizedText)dataValue.Value).Text;
 
@@ -225,14 +225,14 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// </summary>
         internal override void VerifyWriteResult(WriteValue value, StatusCode statusCode)
         {
-            if (StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.FalseState))
+            if (Opc.Ua.StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.FalseState))
             {
                 _modified[(int)Properties.FalseState] = false;
 
                 return;
             }
 
-            if (StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.TrueState))
+            if (Opc.Ua.StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.TrueState))
             {
                 _modified[(int)Properties.TrueState] = false;
 

@@ -144,7 +144,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Helpers
         /// <typeparam name="TResult">Type to cast to</typeparam>
         /// <param name="obj">Object to unbox</param>
         /// <returns>The unboxed object or <c>null</c> if the cast fails</returns>
-        public static TResult UnboxExtensionObject<TResult>(object obj) where TResult : class
+        public static TResult UnboxExtensionObject<TResult>(this object obj) where TResult : class
         {
             var src = obj as TResult;
             if (src != null) return src;
