@@ -234,12 +234,12 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             if (!_disposed)
             {
-                _disposed = true;
-
+                // Shutdown refuses to run once the object is disposed, so it runs first.
                 if (Server != null)
                 {
                     Util.IgnoreExceptions(Shutdown);
                 }
+                _disposed = true;
                 if (_watchdogThread != null)
                 {
                     _watchdogThread.Abort();
