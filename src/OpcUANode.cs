@@ -86,6 +86,14 @@ namespace CYVIVEX.Interface.Module.OPCUA
         public OpcUaNode() { }
         #endregion Constructors
 
+        /// <summary>
+        /// The display name, as the designer's node tree shows the node.
+        /// </summary>
+        public override string ToString()
+        {
+            return DisplayName;
+        }
+
 
 
     }
