@@ -194,7 +194,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     AttributeId = Attributes.Value,
                     Value = new DataValue
                     {
-                        Value = _falseState
+                        Value = new LocalizedText(_falseState)
                     },
                     Handle = new PropertyDescriptor(typeof(OpcUaTwoStateDiscreteItem), Properties.FalseState)
                 };
@@ -210,7 +210,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     AttributeId = Attributes.Value,
                     Value = new DataValue
                     {
-                        Value = _trueState
+                        Value = new LocalizedText(_trueState)
                     },
                     Handle = new PropertyDescriptor(typeof(OpcUaTwoStateDiscreteItem), Properties.TrueState)
                 };
