@@ -515,7 +515,7 @@ namespace Opc.Ua
     public class ServiceResultException : Exception
     {
         public ServiceResultException(ServiceResult result)
-            : base(result.Message ?? result.StatusCode.ToString())
+            : base(result.ToString())
         {
             Result = result;
         }
