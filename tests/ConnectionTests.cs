@@ -90,5 +90,323 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.True(changed.Wait(5000));
             }
         }
+
+        [Fact]
+        public void ConnectOnlyOpensTheSessionAndRefusesASecondConnect()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(TestServer.Variable(TestServer.MeasurementPath))))
+            {
+                connection.Connect();
+
+                Assert.False(connection.Items[0].Valid);
+                Assert.Equal("Objects", connection.Browse(null).First().DisplayName);
+                Assert.Throws<InvalidOperationException>(() => connection.Startup());
+            }
+        }
+
+        [Fact]
+        public void StartupFailsWithoutServerCertificateOrAcceptedIdentityOrMode()
+        {
+            using (var server = new TestServer())
+            {
+                server.Server.AddUser("operator", "secret");
+
+                var noServer = new List<IOpcUaConfigurationEntry>(server.Configuration()) { new OpcUaPasswordIdentity { Username = "operator", Password = "secret" } };
+                noServer[0] = new OpcUaSessionUrl { Value = "opc.tcp://localhost:1/none" };
+                AssertStartupFails(noServer, StatusCodes.BadNotConnected);
+
+                var noCertificate = new List<IOpcUaConfigurationEntry> { new OpcUaSessionUrl { Value = server.Url } };
+                var e = AssertStartupFails(noCertificate, null);
+                Assert.Contains("Could not find certificate", e.Message);
+
+                AssertStartupFails(server.Configuration(new OpcUaPasswordIdentity { Username = "operator", Password = "wrong" }), StatusCodes.BadIdentityTokenRejected);
+                AssertStartupFails(server.Configuration(), StatusCodes.BadIdentityTokenRejected);
+                AssertStartupFails(server.Configuration(
+                    new OpcUaPasswordIdentity { Username = "operator", Password = "secret" },
+                    new OpcUaMessageSecurity { Value = OpcUaMessageSecurityMode.Sign },
+                    new OpcUaSecurityPolicy { Value = OpcUaSecurityPolicyType.Basic256Sha256 }), StatusCodes.BadSecurityModeRejected);
+
+                server.Server.AddEndpoint(MessageSecurityMode.Sign, "http://opcfoundation.org/UA/SecurityPolicy#Basic256Sha256");
+                using (var connection = new OpcUaServerConnection(server.Configuration(
+                    new OpcUaPasswordIdentity { Username = "operator", Password = "secret" },
+                    new OpcUaMessageSecurity { Value = OpcUaMessageSecurityMode.Sign },
+                    new OpcUaSecurityPolicy { Value = OpcUaSecurityPolicyType.Basic256Sha256 })))
+                {
+                    connection.Startup();
+                }
+            }
+        }
+
+        static OpcUaOperationFailedException AssertStartupFails(List<IOpcUaConfigurationEntry> configuration, uint? statusCode)
+        {
+            using (var connection = new OpcUaServerConnection(configuration))
+            {
+                var e = Assert.Throws<OpcUaOperationFailedException>(() => connection.Startup());
+                if (statusCode.HasValue)
+                    Assert.Contains(StatusCodes.GetName(statusCode.Value), e.Message);
+                // A failed connect leaves no connection behind, so it can be tried again.
+                Assert.Throws<OpcUaOperationFailedException>(() => connection.Startup());
+                return e;
+            }
+        }
+
+        [Fact]
+        public void CertificateIsFoundByItsSubjectInADirectoryStore()
+        {
+            string store = Path.Combine(Path.GetTempPath(), "cyvivex-certs-" + Guid.NewGuid());
+            Directory.CreateDirectory(store);
+            try
+            {
+                File.WriteAllBytes(Path.Combine(store, "client.der"), TestServer.Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
+                using (var server = new TestServer())
+                using (var connection = new OpcUaServerConnection(new List<IOpcUaConfigurationEntry>
+                {
+                    new OpcUaSessionUrl { Value = server.Url },
+                    new OpcUaCertificateStoreType { Value = "Directory" },
+                    new OpcUaCertificateStorePath { Value = store },
+                    new OpcUaCertificateSubject { Value = "CYVIVEX Test Client" },
+                    TestServer.Variable(TestServer.MeasurementPath)
+                }))
+                {
+                    connection.Startup();
+                    Assert.Equal(21.5, connection.Items[0].Value);
+                }
+            }
+            finally
+            {
+                Directory.Delete(store, true);
+            }
+        }
+
+        [Fact]
+        public void BrowseWalksTheAddressSpaceAsTheDesignerTreeDoes()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration()))
+            {
+                connection.Connect();
+
+                List<OpcUaNode> roots = connection.Browse(null);
+                Assert.Equal(new[] { "Objects", "Types", "Views" }, roots.Select(n => n.BrowseName));
+                Assert.Equal(new[] { "Server", "TestData" }, connection.Browse(roots[0]).Select(n => n.DisplayName));
+
+                var testData = new NodeViewModel(roots[0], connection).ChildNodes.Single(n => n.UANode.BrowseName == "TestData");
+                Assert.Equal("TestData", testData.UANode.ToString());
+                Assert.Equal(new[] { "Valve", "Mode", "Counters", "ReadOnly" }, testData.ChildNodes.Skip(1).Select(n => n.UANode.ToString()));
+                Assert.Throws<OpcUaOperationFailedException>(() => connection.Browse(new OpcUaNode { NodeId = new NodeId("ns=2;s=Missing") }));
+            }
+        }
+
+        [Fact]
+        public void ReadGivesElementsByIndexRangeAndQualityAndRefusesInvalidVariables()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(
+                TestServer.Variable("2:TestData/2:Counters[2]"),
+                TestServer.Variable("2:TestData/2:ReadOnly"),
+                TestServer.Variable("2:TestData/2:Missing"))))
+            {
+                connection.Startup();
+
+                var counter = connection.Items["2:TestData/2:Counters[2]"];
+                Assert.Equal(30, counter.Value);
+                Assert.Equal(1, counter.ValueRank);
+                var readOnly = connection.Items["2:TestData/2:ReadOnly"];
+                Assert.Equal(AccessLevels.CurrentRead, readOnly.AccessLevel);
+                Assert.NotNull(readOnly.ServerTimeStamp);
+
+                var missing = connection.Items["2:TestData/2:Missing"];
+                Assert.False(missing.Valid);
+                Assert.Equal(OpcUaQuality.Unknown, missing.Quality);
+                Assert.Throws<OpcUaInvalidItemException>(() => connection.ReadVariable(missing));
+
+                server.Server.RemoveNode(server.ReadOnly);
+                connection.ReadVariable(readOnly);
+                Assert.Equal(OpcUaQuality.Bad, readOnly.Quality);
+                Assert.Equal("BadNodeIdUnknown", readOnly.Status);
+            }
+        }
+
+        [Fact]
+        public void WriteSendsValueStatusTimestampElementsAndStateTexts()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(
+                TestServer.Variable(TestServer.MeasurementPath, typeof(OpcUaAnalogItem)),
+                TestServer.Variable("2:TestData/2:Counters[1]"),
+                TestServer.Variable("2:TestData/2:Valve", typeof(OpcUaTwoStateDiscreteItem)),
+                TestServer.Variable("2:TestData/2:Mode", typeof(OpcUaMultiStateDiscreteItem)))))
+            {
+                connection.Startup();
+                var sourceTime = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                var measurement = connection.Items[0];
+                measurement.Value = 42.0;
+                measurement.StatusCode = StatusCodes.Uncertain;
+                measurement.SourceTimeStamp = sourceTime;
+                connection.WriteVariable(measurement);
+
+                DataValue written = server.Server.GetValue(server.Measurement);
+                Assert.Equal(42.0, written.Value);
+                Assert.Equal(StatusCodes.Uncertain, written.StatusCode.Code);
+                Assert.Equal(sourceTime, written.SourceTimestamp);
+
+                connection.Items[1].Value = 99;
+                connection.WriteVariable(connection.Items[1]);
+                Assert.Equal(new[] { 10, 99, 30, 40 }, server.Server.GetValue(server.Counters).Value);
+
+                var valve = (OpcUaTwoStateDiscreteItem)connection.Items[2];
+                valve.TrueState = "Auf";
+                valve.Value = false;
+                connection.WriteVariable(valve);
+                Assert.Equal(false, server.Server.GetValue(server.Valve).Value);
+                Assert.Equal(new LocalizedText("Auf"), server.Server.GetValue(new NodeId("ns=2;s=TestData.Valve.TrueState")).Value);
+
+                var mode = (OpcUaMultiStateDiscreteItem)connection.Items[3];
+                mode.EnumStrings = new[] { "Stop", "Hand", "Auto" };
+                connection.WriteVariable(mode);
+                Assert.Equal(new[] { "Stop", "Hand", "Auto" }, ((LocalizedText[])server.Server.GetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings")).Value).Select(t => t.Text));
+            }
+        }
+
+        [Fact]
+        public void WriteTheServerRefusesFails()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(
+                TestServer.Variable(TestServer.MeasurementPath),
+                TestServer.Variable("2:TestData/2:ReadOnly"))))
+            {
+                connection.Startup();
+
+                connection.Items[0].Value = "not a number";
+                var mismatch = Assert.Throws<OpcUaOperationFailedException>(() => connection.WriteVariable(connection.Items[0]));
+                Assert.Contains("BadTypeMismatch", mismatch.Message);
+
+                connection.Items[1].Value = 2.0;
+                var notWritable = Assert.Throws<OpcUaOperationFailedException>(() => connection.WriteVariable(connection.Items[1]));
+                Assert.Contains("BadNotWritable", notWritable.Message);
+                Assert.Equal(21.5, server.Server.GetValue(server.Measurement).Value);
+            }
+        }
+
+        [Fact]
+        public void SeveralVariablesAreReadAndWrittenAtOnce()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(
+                TestServer.Variable(TestServer.MeasurementPath),
+                TestServer.Variable("2:TestData/2:Valve"),
+                TestServer.Variable("2:TestData/2:Missing"))))
+            {
+                connection.Startup();
+                connection.Items[0].Value = 1.5;
+                connection.Items[1].Value = false;
+                connection.WriteVariables(connection.Items);
+                Assert.Equal(1.5, server.Server.GetValue(server.Measurement).Value);
+                Assert.Equal(false, server.Server.GetValue(server.Valve).Value);
+
+                server.Server.SetValue(server.Measurement, 2.5);
+                server.Server.SetValue(server.Valve, true);
+                connection.ReadVariables(connection.Items);
+                Assert.Equal(2.5, connection.Items[0].Value);
+                Assert.Equal(true, connection.Items[1].Value);
+            }
+        }
+
+        [Fact]
+        public void VariablesAreAddedAndRemovedWhileConnected()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(TestServer.Variable(TestServer.MeasurementPath, subscribe: true))))
+            {
+                connection.Startup();
+                var measurement = connection.Items[0];
+                var subscription = connection.Subscriptions.Single();
+
+                connection.Items.Add("2:TestData/2:Valve");
+                Assert.Equal(true, connection.Items["2:TestData/2:Valve"].Value);
+                connection.Items.Add(new OpcUaVariable(new NodeId("ns=2;s=TestData.Counters")));
+                Assert.Equal(new[] { 10, 20, 30, 40 }, connection.Items[2].Value);
+
+                var mode = new OpcUaMultiStateDiscreteItem("2:TestData/2:Mode");
+                connection.RegisterVariable(mode, TimeSpan.FromMilliseconds(100));
+                Assert.True(mode.Valid);
+                Assert.Contains(mode, subscription.Items);
+                Assert.True(TestServer.WaitFor(() => Equals(mode.Value, 1), 5000));
+
+                connection.Items.Remove(measurement);
+                Assert.False(connection.Items.Contains(measurement));
+                Assert.DoesNotContain(measurement, subscription.Items);
+
+                connection.Items.Clear();
+                Assert.Equal(0, connection.Items.Count);
+                Assert.Equal(0, subscription.Items.Count);
+            }
+        }
+
+        [Fact]
+        public void SubscriptionsChangeIntervalAndNameAndAreRemoved()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(
+                TestServer.Variable(TestServer.MeasurementPath),
+                TestServer.Variable("2:TestData/2:Valve"))))
+            {
+                connection.Startup();
+                var measurement = connection.Items[0];
+                var subscription = connection.AddSubscription(TimeSpan.FromSeconds(10));
+                subscription.Items.Add(measurement);
+
+                subscription.PublishingInterval = TimeSpan.FromMilliseconds(100);
+                subscription.DisplayName = "Fast";
+                Assert.Equal(TimeSpan.FromMilliseconds(100), subscription.PublishingInterval);
+                Assert.Equal("Fast", subscription.DisplayName);
+                server.Server.SetValue(server.Measurement, 5.0);
+                Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 5.0), 5000));
+
+                server.Server.RemoveNode(server.Valve);
+                Assert.Throws<OpcUaOperationFailedException>(() => subscription.Items.Add(connection.Items[1]));
+
+                subscription.Remove();
+                Assert.Empty(connection.Subscriptions);
+            }
+        }
+
+        [Fact]
+        public void WatchdogReconnectsAfterTheServerCameBackAndSubscriptionsGoOn()
+        {
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(server.Configuration(TestServer.Variable(TestServer.MeasurementPath, subscribe: true))))
+            {
+                connection.Startup();
+                var measurement = connection.Items[0];
+
+                server.Server.Stop();
+                server.Server.Start();
+                server.Server.SetValue(server.Measurement, 77.0);
+
+                Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 77.0), 20000));
+            }
+        }
+
+        [Fact]
+        public void ShutdownClosesAndDisposeEndsTheConnection()
+        {
+            using (var server = new TestServer())
+            {
+                var connection = new OpcUaServerConnection(server.Configuration(TestServer.Variable(TestServer.MeasurementPath, subscribe: true)));
+                Assert.Throws<InvalidOperationException>(() => connection.Shutdown());
+
+                connection.Startup();
+                connection.Shutdown();
+                Assert.Empty(connection.Subscriptions);
+                connection.Startup();
+
+                connection.Dispose();
+                Assert.Throws<ObjectDisposedException>(() => connection.Browse(null));
+                Assert.Throws<ObjectDisposedException>(() => connection.Startup());
+            }
+        }
     }
 }
