@@ -531,37 +531,32 @@ namespace Opc.Ua.StandIn
             }
         }
 
-        internal DataValueCollection Read(uint sessionId, ReadValueIdCollection nodesToRead, TimestampsToReturn timestamps)
+        /// <summary>The results of one service call: the operation on each item, in order.</summary>
+        TResults Call<TResults, TItem, TResult>(uint sessionId, IEnumerable<TItem> items, Func<TItem, TResult> operation)
+            where TResults : List<TResult>, new()
         {
             lock (_lock)
             {
                 Session(sessionId);
-                var results = new DataValueCollection();
-                results.AddRange(nodesToRead.Select(r => ReadAttribute(r.NodeId, r.AttributeId, r.IndexRange, timestamps)));
+                var results = new TResults();
+                results.AddRange(items.Select(operation));
                 return results;
             }
+        }
+
+        internal DataValueCollection Read(uint sessionId, ReadValueIdCollection nodesToRead, TimestampsToReturn timestamps)
+        {
+            return Call<DataValueCollection, ReadValueId, DataValue>(sessionId, nodesToRead, r => ReadAttribute(r.NodeId, r.AttributeId, r.IndexRange, timestamps));
         }
 
         internal StatusCodeCollection Write(uint sessionId, WriteValueCollection nodesToWrite)
         {
-            lock (_lock)
-            {
-                Session(sessionId);
-                var results = new StatusCodeCollection();
-                results.AddRange(nodesToWrite.Select(WriteAttribute));
-                return results;
-            }
+            return Call<StatusCodeCollection, WriteValue, StatusCode>(sessionId, nodesToWrite, WriteAttribute);
         }
 
         internal BrowsePathResultCollection TranslateBrowsePaths(uint sessionId, BrowsePathCollection browsePaths)
         {
-            lock (_lock)
-            {
-                Session(sessionId);
-                var results = new BrowsePathResultCollection();
-                results.AddRange(browsePaths.Select(Translate));
-                return results;
-            }
+            return Call<BrowsePathResultCollection, BrowsePath, BrowsePathResult>(sessionId, browsePaths, Translate);
         }
 
         /// <summary>
