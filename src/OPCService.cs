@@ -438,11 +438,10 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 IOPCDataPointConfiguration dataPoint = varInfo.DataPoint as IOPCDataPointConfiguration;
                 // Only variables not yet marked Valid are registered. The publishing interval is
-                // passed only when the point is already flagged Registered; on the first
-                // registration from ReadValue it is null.
+                // passed only when the point is to be subscribed; otherwise it is null.
                 if (dataPoint.OpcUAVariabe != null && !dataPoint.OpcUAVariabe.Valid)
                 {
-                    OPCConnection.RegisterVariable(dataPoint.OpcUAVariabe, dataPoint.Registered ? (TimeSpan?)dataPoint.PublishingInterval : null);
+                    OPCConnection.RegisterVariable(dataPoint.OpcUAVariabe, dataPoint.Subscribe ? (TimeSpan?)dataPoint.PublishingInterval : null);
                 }
             }
         }
