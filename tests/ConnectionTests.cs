@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using CYVIVEX.Interface.Module.OPCUA.Configuration;
@@ -154,28 +153,18 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         [Fact]
         public void CertificateIsFoundByItsSubjectInADirectoryStore()
         {
-            string store = Path.Combine(Path.GetTempPath(), "cyvivex-certs-" + Guid.NewGuid());
-            Directory.CreateDirectory(store);
-            try
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection(new List<IOpcUaConfigurationEntry>
             {
-                File.WriteAllBytes(Path.Combine(store, "client.der"), TestServer.Certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Cert));
-                using (var server = new TestServer())
-                using (var connection = new OpcUaServerConnection(new List<IOpcUaConfigurationEntry>
-                {
-                    new OpcUaSessionUrl { Value = server.Url },
-                    new OpcUaCertificateStoreType { Value = "Directory" },
-                    new OpcUaCertificateStorePath { Value = store },
-                    new OpcUaCertificateSubject { Value = "CYVIVEX Test Client" },
-                    TestServer.Variable(TestServer.MeasurementPath)
-                }))
-                {
-                    connection.Startup();
-                    Assert.Equal(21.5, connection.Items[0].Value);
-                }
-            }
-            finally
+                new OpcUaSessionUrl { Value = server.Url },
+                new OpcUaCertificateStoreType { Value = "Directory" },
+                new OpcUaCertificateStorePath { Value = server.CertificateStore },
+                new OpcUaCertificateSubject { Value = "CYVIVEX Test Client" },
+                TestServer.Variable(TestServer.MeasurementPath)
+            }))
             {
-                Directory.Delete(store, true);
+                connection.Startup();
+                Assert.Equal(21.5, connection.Items[0].Value);
             }
         }
 

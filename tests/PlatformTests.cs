@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
-using System.IO;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using CYVIVEX.Content;
 using CYVIVEX.Injection;
 using CYVIVEX.Interface.LiveValues;
@@ -23,14 +21,6 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         static readonly Guid ServerClassUid = new Guid("E6C28658-A228-46B8-A2AD-96375D7E3A8D");
         static readonly Guid PointClassUid = new Guid("555463D1-B423-42DD-8117-F8F3254B6840");
         static readonly Guid TransportProfileListUid = new Guid("F44565A0-3764-455F-B655-AABD2304A445");
-
-        /// <summary>A folder holding the test client certificate, as a "Directory" store.</summary>
-        static readonly Lazy<string> CertificateFolder = new Lazy<string>(() =>
-        {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyvivex-certs-" + Guid.NewGuid())).FullName;
-            File.WriteAllBytes(Path.Combine(folder, "client.der"), TestServer.Certificate.Export(X509ContentType.Cert));
-            return folder;
-        });
 
         /// <summary>
         /// An environment as the kernel sets it up: the platform's live-value meta classes, the
@@ -162,7 +152,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             opcServer.ServiceLogin = new BasicAuthServiceLogin("operator", "secret");
             opcServer.OPCUA_MESSAGE_SECURITY_MODE = (int)OpcUaMessageSecurityMode.None;
             opcServer.CERTIFICATESTORETYPE = "Directory";
-            opcServer.CERTIFICATESTOREPATH = CertificateFolder.Value;
+            opcServer.CERTIFICATESTOREPATH = server.CertificateStore;
             opcServer.CERTIFICATESUBJECT = "CYVIVEX Test Client";
             var measurement = Point(environment, pointClass, opcServer, TestServer.MeasurementPath);
             measurement.TrySetPropertyValue("SUBSCRIBE", 1);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -66,6 +67,24 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             get { return _certificate.Value; }
         }
 
+        /// <summary>
+        /// A "Directory" certificate store holding the client certificate; it goes with the server.
+        /// </summary>
+        public string CertificateStore
+        {
+            get
+            {
+                if (_certificateStore == null)
+                {
+                    _certificateStore = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cyvivex-certs-" + Guid.NewGuid())).FullName;
+                    File.WriteAllBytes(Path.Combine(_certificateStore, "client.der"), Certificate.Export(X509ContentType.Cert));
+                }
+                return _certificateStore;
+            }
+        }
+
+        string _certificateStore;
+
         /// <summary>The entries to reach this server with the test certificate, and the given ones.</summary>
         public List<IOpcUaConfigurationEntry> Configuration(params IOpcUaConfigurationEntry[] entries)
         {
@@ -104,6 +123,8 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         public void Dispose()
         {
             Server.Dispose();
+            if (_certificateStore != null)
+                Directory.Delete(_certificateStore, true);
         }
     }
 }
