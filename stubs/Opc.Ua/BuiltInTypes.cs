@@ -117,11 +117,6 @@ namespace Opc.Ua
             }
         }
 
-        public static NodeId Parse(string text)
-        {
-            return new NodeId(text);
-        }
-
         public static ExpandedNodeId ToExpandedNodeId(NodeId nodeId, NamespaceTable namespaceTable)
         {
             // The namespace index is kept; the table is only needed when the id names a URI.
@@ -280,21 +275,9 @@ namespace Opc.Ua
             _uris = new List<string>(uris);
         }
 
-        public int Count { get { return _uris.Count; } }
-
         public int GetIndex(string uri)
         {
             return _uris.IndexOf(uri);
-        }
-
-        public string GetString(uint index)
-        {
-            return index < _uris.Count ? _uris[(int)index] : null;
-        }
-
-        public string[] ToArray()
-        {
-            return _uris.ToArray();
         }
     }
 

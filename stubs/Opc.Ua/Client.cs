@@ -67,7 +67,6 @@ namespace Opc.Ua.Client
 
         public ApplicationConfiguration Configuration { get; private set; }
         public ConfiguredEndpoint ConfiguredEndpoint { get; private set; }
-        public string SessionName { get; private set; }
         public DiagnosticsMasks ReturnDiagnostics { get; set; }
         public Subscription DefaultSubscription { get; set; }
         public NamespaceTable NamespaceUris { get; private set; }
@@ -116,7 +115,6 @@ namespace Opc.Ua.Client
             StandInServer server = Server;
             _sessionId = server.CreateSession(_channel.EndpointDescription, identity ?? new UserIdentity(), sessionName, OnNotification);
             NamespaceUris = new NamespaceTable(server.NamespaceUris);
-            SessionName = sessionName;
             Connected = true;
             _keepAliveTimer = new Timer(OnKeepAlive, null, Period, Period);
         }
@@ -341,11 +339,6 @@ namespace Opc.Ua.Client
         public Session Session { get; internal set; }
         public uint Id { get; private set; }
         public bool Created { get; private set; }
-
-        public IEnumerable<MonitoredItem> MonitoredItems
-        {
-            get { lock (_items) return _items.ToList(); }
-        }
 
         public void Create()
         {

@@ -320,8 +320,6 @@ namespace Opc.Ua
 
         public EndpointDescription EndpointDescription { get; private set; }
 
-        internal X509Certificate2 ClientCertificate { get; private set; }
-
         public static ISessionChannel Create(
             ApplicationConfiguration configuration,
             EndpointDescription description,
@@ -333,7 +331,7 @@ namespace Opc.Ua
             bindingFactory.CheckSupported(description.EndpointUrl);
             if (clientCertificate == null)
                 throw ServiceResultException.Create(StatusCodes.BadCertificateInvalid, "No client certificate.");
-            return new SessionChannel(description) { ClientCertificate = clientCertificate };
+            return new SessionChannel(description);
         }
 
         internal static StandInServer Server(ISessionChannel channel)
