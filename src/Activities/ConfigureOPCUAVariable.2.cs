@@ -105,6 +105,8 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
             string nodeId = this.NodeID.Get(context);
             OpcUaIndexRange idxRange = this.IndexRange.Get(context);
             bool autoRead = this.AutoRead.Get(context);
+            bool subscribe = this.Subscribe.Get(context);
+            TimeSpan interval = this.Interval.Get(context);
             
 
             // The config property exists only beneath a CreateOPCUAConnection. Outside one,
@@ -120,9 +122,9 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
                 cfg.IndexRange = idxRange;
                 cfg.Type = typeof(T);
                 cfg.AutoRead = autoRead;
-                // Publishing interval is fixed at 1 second. The Interval and Subscribe arguments
-                // are not read here.
-                cfg.PublishingInterval = TimeSpan.FromSeconds(1);
+                cfg.Subscribe = subscribe;
+                // Publishing interval is the given Interval, or 1 second when none is given.
+                cfg.PublishingInterval = interval != TimeSpan.Zero ? interval : TimeSpan.FromSeconds(1);
 
                 // Entries pile up in the shared property and are only consumed when the parent
                 // builds the connection after its last child.
