@@ -8,7 +8,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
     /// <summary>
     /// Represents an OPC discrete item.
     /// </summary>
-    public abstract class OpcUaDiscreteItem : OpcUaVariable
+    public class OpcUaDiscreteItem : OpcUaVariable
     {
         #region ctr
         /// <summary>
