@@ -42,7 +42,7 @@ namespace Opc.Ua.Client
     /// A session with a server. After Open it reads the server state every KeepAliveInterval
     /// milliseconds and raises KeepAlive with it (Unknown when the server does not answer).
     /// </summary>
-    public class Session : IDisposable
+    public class Session
     {
         /// <summary>Keep-alives go out at most this often.</summary>
         const int MinimumKeepAliveInterval = 100;
@@ -152,11 +152,6 @@ namespace Opc.Ua.Client
             {
                 return e.StatusCode;
             }
-        }
-
-        public void Dispose()
-        {
-            Close(0);
         }
 
         void OnKeepAlive(object state)
