@@ -146,6 +146,11 @@ namespace CYVIVEX.Interface.Module.OPCUA
             _instrumentRangeId = expandedNodeIds[0];
             _engineeringUnitsRangeId = expandedNodeIds[1];
             _engineeringUnitsId = expandedNodeIds[2];
+
+            // A property the node lacks is not read and stays null.
+            if (_instrumentRangeId == null) _instrumentRange = null;
+            if (_engineeringUnitsRangeId == null) _engineeringUnitsRange = null;
+            if (_engineeringUnitsId == null) _engineeringUnits = null;
         }
 
         /// <summary>
@@ -158,29 +163,39 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // call base first...
             base.RegisterReadValueIds(valueIds, connection);
 
-            // add read request for each property...
-            Util.ValidateAndAdd(valueIds, new ReadValueId
+            // add a read request for each property the node has; Initialize leaves the id of an
+            // absent optional property null...
+            if (_engineeringUnitsId != null)
             {
-                NodeId = connection.ExpandedNodeIdToNodeId(_engineeringUnitsId),
-                AttributeId = Attributes.Value,
-                Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.EngineeringUnits)
-            });
+                Util.ValidateAndAdd(valueIds, new ReadValueId
+                {
+                    NodeId = connection.ExpandedNodeIdToNodeId(_engineeringUnitsId),
+                    AttributeId = Attributes.Value,
+                    Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.EngineeringUnits)
+                });
+            }
 
             // The Handle carries the Properties value, so StoreReadValue can send each result back
             // to the right property whatever order the results come in.
-            Util.ValidateAndAdd(valueIds, new ReadValueId
+            if (_engineeringUnitsRangeId != null)
             {
-                NodeId = connection.ExpandedNodeIdToNodeId(_engineeringUnitsRangeId),
-                AttributeId = Attributes.Value,
-                Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.EngineeringUnitsRange)
-            });
+                Util.ValidateAndAdd(valueIds, new ReadValueId
+                {
+                    NodeId = connection.ExpandedNodeIdToNodeId(_engineeringUnitsRangeId),
+                    AttributeId = Attributes.Value,
+                    Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.EngineeringUnitsRange)
+                });
+            }
 
-            Util.ValidateAndAdd(valueIds, new ReadValueId
+            if (_instrumentRangeId != null)
             {
-                NodeId = connection.ExpandedNodeIdToNodeId(_instrumentRangeId),
-                AttributeId = Attributes.Value,
-                Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.InstrumentRange)
-            });
+                Util.ValidateAndAdd(valueIds, new ReadValueId
+                {
+                    NodeId = connection.ExpandedNodeIdToNodeId(_instrumentRangeId),
+                    AttributeId = Attributes.Value,
+                    Handle = new PropertyDescriptor(typeof(OpcUaAnalogItem), Properties.InstrumentRange)
+                });
+            }
         }
 
         /// <summary>

@@ -646,8 +646,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
         internal virtual void RegisterWriteValueIds(WriteValueCollection nodesToWrite, ServerConnection connection)
         {
             // Convert custom .NET types into the representation embedded in the OPC UA
-            // specification (this is done by ConvertToOpcUaType).
-            var newValue = ConvertToOpcUaType(Value);
+            // specification (this is done by ConvertToOpcUaType); a String variable takes its
+            // string as it is.
+            var newValue = DataType == BuiltInType.String.ToString() ? Value : ConvertToOpcUaType(Value);
 
             // Handle index range for arrays
             if (IndexRange != null && IndexRange.End == -1)

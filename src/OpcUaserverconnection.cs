@@ -343,8 +343,8 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 Server = null;
                 // Stack exceptions are wrapped in the module's own exception type, with the
-                // stack's inner exception passed on.
-                throw new OpcUaOperationFailedException("Could not connect to the server: " + e.Message, e.InnerException);
+                // stack's exception as the inner exception.
+                throw new OpcUaOperationFailedException("Could not connect to the server: " + e.Message, e);
             }
             catch (Exception)
             {
@@ -517,11 +517,11 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // read variable information
             foreach (var variableConfig in config.EnumConfigEntries<OpcUaVariableConfiguration>())
             {
-                ConfigureVariable(variableConfig);
+                Items.Add(ConfigureVariable(variableConfig));
             }
         }
 
-        void ConfigureVariable(OpcUaVariableConfiguration variableInfo)
+        OpcUaVariable ConfigureVariable(OpcUaVariableConfiguration variableInfo)
         {
             Type type;
             // A configured type that does not derive from OpcUaVariable falls back to
@@ -569,7 +569,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 variable.IndexRange = variableInfo.IndexRange;
             }
 
-            Items.Add(variable);
+            return variable;
         }
 
         /// <summary>
@@ -674,13 +674,14 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             foreach (var variableConfig in ConfigurationData.EnumConfigEntries<OpcUaVariableConfiguration>())
             {
-                // Entries whose browse path is not in Items throw KeyNotFoundException and are
-                // skipped without an error.
+                // Each entry is looked up by the key of the variable it configures; entries whose
+                // variable is no longer in Items throw KeyNotFoundException and are skipped
+                // without an error.
                 if (!variableConfig.Subscribe) continue;
 
                 try
                 {
-                    var variable = Items[variableConfig.BrowsePath];
+                    var variable = Items[ConfigureVariable(variableConfig).Key];
                     SubscribeVariable(variable, variableConfig.PublishingInterval);
                 }
                 catch (KeyNotFoundException)

@@ -61,32 +61,55 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         public void StartupResolvesReadsAndSubscribesTheConfiguredVariables()
         {
             using (var server = new TestServer())
-            using (var connection = new OpcUaServerConnection(server.Configuration(
-                TestServer.Variable(TestServer.MeasurementPath, typeof(OpcUaAnalogItem), subscribe: true),
-                TestServer.Variable("2:TestData/2:Valve", typeof(OpcUaTwoStateDiscreteItem)),
-                TestServer.Variable("2:TestData/2:Mode", typeof(OpcUaMultiStateDiscreteItem)))))
             {
-                connection.Startup();
+                // A level without the optional InstrumentRange, and subscriptions by index range and by node id.
+                var level = server.Server.AddVariable(new NodeId("ns=2;s=TestData"), "2:Level", 3.5);
+                server.Server.AddProperty(level, "EURange", new ExtensionObject(new Opc.Ua.Range { Low = 0, High = 10 }));
+                server.Server.AddProperty(level, "EngineeringUnits", new ExtensionObject(new EUInformation("m", "metre", "http://www.opcfoundation.org/UA/units/un/cefact")));
+                var counterConfig = TestServer.Variable("2:TestData/2:Counters", subscribe: true);
+                counterConfig.IndexRange = new OpcUaIndexRange(1);
+                using (var connection = new OpcUaServerConnection(server.Configuration(
+                    TestServer.Variable(TestServer.MeasurementPath, typeof(OpcUaAnalogItem), subscribe: true),
+                    new OpcUaVariableConfiguration { NodeID = server.Valve, Type = typeof(OpcUaTwoStateDiscreteItem), Subscribe = true, PublishingInterval = TimeSpan.FromMilliseconds(100) },
+                    TestServer.Variable("2:TestData/2:Mode", typeof(OpcUaMultiStateDiscreteItem)),
+                    TestServer.Variable("2:TestData/2:Level", typeof(OpcUaAnalogItem)),
+                    counterConfig)))
+                {
+                    connection.Startup();
 
-                var measurement = (OpcUaAnalogItem)connection.Items[TestServer.MeasurementPath];
-                Assert.Equal(21.5, measurement.Value);
-                Assert.Equal(OpcUaQuality.Good, measurement.Quality);
-                Assert.Equal("Double", measurement.DataType);
-                Assert.Equal("Measurement", measurement.DisplayName);
-                Assert.Equal("°C", measurement.EngineeringUnits.DisplayName);
-                Assert.Equal(100, measurement.EngineeringUnitsRange.High);
-                Assert.Equal(-50, measurement.InstrumentRange.Low);
-                Assert.Equal("Flow at FC1001", measurement.Definition);
-                Assert.Equal(0.1, measurement.ValuePrecision);
-                Assert.Equal("Open", connection.Items["2:TestData/2:Valve"].ToString());
-                Assert.Equal("Manual", connection.Items["2:TestData/2:Mode"].ToString());
+                    var measurement = (OpcUaAnalogItem)connection.Items[TestServer.MeasurementPath];
+                    Assert.Equal(21.5, measurement.Value);
+                    Assert.Equal(OpcUaQuality.Good, measurement.Quality);
+                    Assert.Equal("Double", measurement.DataType);
+                    Assert.Equal("Measurement", measurement.DisplayName);
+                    Assert.Equal("°C", measurement.EngineeringUnits.DisplayName);
+                    Assert.Equal(100, measurement.EngineeringUnitsRange.High);
+                    Assert.Equal(-50, measurement.InstrumentRange.Low);
+                    Assert.Equal("Flow at FC1001", measurement.Definition);
+                    Assert.Equal(0.1, measurement.ValuePrecision);
+                    var valve = connection.Items["TestData.Valve"];
+                    Assert.Equal("Open", valve.ToString());
+                    Assert.Equal("Manual", connection.Items["2:TestData/2:Mode"].ToString());
+                    var levelItem = (OpcUaAnalogItem)connection.Items["2:TestData/2:Level"];
+                    Assert.Equal(3.5, levelItem.Value);
+                    Assert.Equal("m", levelItem.EngineeringUnits.DisplayName);
+                    Assert.Equal(10, levelItem.EngineeringUnitsRange.High);
+                    Assert.Null(levelItem.InstrumentRange);
 
-                var subscription = Assert.Single(connection.Subscriptions);
-                Assert.Contains(measurement, subscription.Items);
-                var changed = new ManualResetEventSlim();
-                measurement.ValueChanged += (sender, e) => { if (Equals(e.Variable.Value, 30.0)) changed.Set(); };
-                server.Server.SetValue(server.Measurement, 30.0);
-                Assert.True(changed.Wait(5000));
+                    var subscription = Assert.Single(connection.Subscriptions);
+                    var counter = connection.Items["2:TestData/2:Counters[1]"];
+                    Assert.Equal(3, subscription.Items.Count);
+                    Assert.Contains(measurement, subscription.Items);
+                    Assert.Contains(valve, subscription.Items);
+                    Assert.Contains(counter, subscription.Items);
+                    var changed = new ManualResetEventSlim();
+                    measurement.ValueChanged += (sender, e) => { if (Equals(e.Variable.Value, 30.0)) changed.Set(); };
+                    server.Server.SetValue(server.Measurement, 30.0);
+                    server.Server.SetValue(server.Valve, false);
+                    server.Server.SetValue(server.Counters, new[] { 10, 55, 30, 40 });
+                    Assert.True(changed.Wait(5000));
+                    Assert.True(TestServer.WaitFor(() => Equals(valve.Value, false) && Equals(counter.Value, 55), 5000));
+                }
             }
         }
 
@@ -113,7 +136,9 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
 
                 var noServer = new List<IOpcUaConfigurationEntry>(server.Configuration()) { new OpcUaPasswordIdentity { Username = "operator", Password = "secret" } };
                 noServer[0] = new OpcUaSessionUrl { Value = "opc.tcp://localhost:1/none" };
-                AssertStartupFails(noServer, StatusCodes.BadNotConnected);
+                // The stack's exception is passed on, for its status code and the designer's details.
+                var refused = AssertStartupFails(noServer, StatusCodes.BadNotConnected);
+                Assert.Equal(StatusCodes.BadNotConnected, Assert.IsType<ServiceResultException>(refused.InnerException).StatusCode);
 
                 var noCertificate = new List<IOpcUaConfigurationEntry> { new OpcUaSessionUrl { Value = server.Url } };
                 var e = AssertStartupFails(noCertificate, null);
@@ -221,40 +246,50 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         public void WriteSendsValueStatusTimestampElementsAndStateTexts()
         {
             using (var server = new TestServer())
-            using (var connection = new OpcUaServerConnection(server.Configuration(
-                TestServer.Variable(TestServer.MeasurementPath, typeof(OpcUaAnalogItem)),
-                TestServer.Variable("2:TestData/2:Counters[1]"),
-                TestServer.Variable("2:TestData/2:Valve", typeof(OpcUaTwoStateDiscreteItem)),
-                TestServer.Variable("2:TestData/2:Mode", typeof(OpcUaMultiStateDiscreteItem)))))
             {
-                connection.Startup();
-                var sourceTime = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-                var measurement = connection.Items[0];
-                measurement.Value = 42.0;
-                measurement.StatusCode = StatusCodes.Uncertain;
-                measurement.SourceTimeStamp = sourceTime;
-                connection.WriteVariable(measurement);
+                var batch = server.Server.AddVariable(new NodeId("ns=2;s=TestData"), "2:Batch", "IPA-0425");
+                using (var connection = new OpcUaServerConnection(server.Configuration(
+                    TestServer.Variable(TestServer.MeasurementPath, typeof(OpcUaAnalogItem)),
+                    TestServer.Variable("2:TestData/2:Counters[1]"),
+                    TestServer.Variable("2:TestData/2:Valve", typeof(OpcUaTwoStateDiscreteItem)),
+                    TestServer.Variable("2:TestData/2:Mode", typeof(OpcUaMultiStateDiscreteItem)),
+                    TestServer.Variable("2:TestData/2:Batch"))))
+                {
+                    connection.Startup();
+                    var sourceTime = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+                    var measurement = connection.Items[0];
+                    measurement.Value = 42.0;
+                    measurement.StatusCode = StatusCodes.Uncertain;
+                    measurement.SourceTimeStamp = sourceTime;
+                    connection.WriteVariable(measurement);
 
-                DataValue written = server.Server.GetValue(server.Measurement);
-                Assert.Equal(42.0, written.Value);
-                Assert.Equal(StatusCodes.Uncertain, written.StatusCode.Code);
-                Assert.Equal(sourceTime, written.SourceTimestamp);
+                    DataValue written = server.Server.GetValue(server.Measurement);
+                    Assert.Equal(42.0, written.Value);
+                    Assert.Equal(StatusCodes.Uncertain, written.StatusCode.Code);
+                    Assert.Equal(sourceTime, written.SourceTimestamp);
 
-                connection.Items[1].Value = 99;
-                connection.WriteVariable(connection.Items[1]);
-                Assert.Equal(new[] { 10, 99, 30, 40 }, server.Server.GetValue(server.Counters).Value);
+                    connection.Items[1].Value = 99;
+                    connection.WriteVariable(connection.Items[1]);
+                    Assert.Equal(new[] { 10, 99, 30, 40 }, server.Server.GetValue(server.Counters).Value);
 
-                var valve = (OpcUaTwoStateDiscreteItem)connection.Items[2];
-                valve.TrueState = "Auf";
-                valve.Value = false;
-                connection.WriteVariable(valve);
-                Assert.Equal(false, server.Server.GetValue(server.Valve).Value);
-                Assert.Equal(new LocalizedText("Auf"), server.Server.GetValue(new NodeId("ns=2;s=TestData.Valve.TrueState")).Value);
+                    var valve = (OpcUaTwoStateDiscreteItem)connection.Items[2];
+                    valve.TrueState = "Auf";
+                    valve.Value = false;
+                    connection.WriteVariable(valve);
+                    Assert.Equal(false, server.Server.GetValue(server.Valve).Value);
+                    Assert.Equal(new LocalizedText("Auf"), server.Server.GetValue(new NodeId("ns=2;s=TestData.Valve.TrueState")).Value);
 
-                var mode = (OpcUaMultiStateDiscreteItem)connection.Items[3];
-                mode.EnumStrings = new[] { "Stop", "Hand", "Auto" };
-                connection.WriteVariable(mode);
-                Assert.Equal(new[] { "Stop", "Hand", "Auto" }, ((LocalizedText[])server.Server.GetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings")).Value).Select(t => t.Text));
+                    var mode = (OpcUaMultiStateDiscreteItem)connection.Items[3];
+                    mode.EnumStrings = new[] { "Stop", "Hand", "Auto" };
+                    connection.WriteVariable(mode);
+                    Assert.Equal(new[] { "Stop", "Hand", "Auto" }, ((LocalizedText[])server.Server.GetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings")).Value).Select(t => t.Text));
+
+                    var batchItem = connection.Items[4];
+                    Assert.Equal("IPA-0425", batchItem.Value);
+                    batchItem.Value = "STOUT-0611";
+                    connection.WriteVariable(batchItem);
+                    Assert.Equal("STOUT-0611", server.Server.GetValue(batch).Value);
+                }
             }
         }
 
