@@ -437,9 +437,10 @@ namespace CYVIVEX.Interface.Module.OPCUA
             if (varInfo != null && varInfo.DataPoint is IOPCDataPointConfiguration)
             {
                 IOPCDataPointConfiguration dataPoint = varInfo.DataPoint as IOPCDataPointConfiguration;
-                // Only variables not yet marked Valid are registered. The publishing interval is
-                // passed only when the point is to be subscribed; otherwise it is null.
-                if (dataPoint.OpcUAVariabe != null && !dataPoint.OpcUAVariabe.Valid)
+                // Variables not yet marked Valid, or to be subscribed, are registered. The
+                // publishing interval is passed only when the point is to be subscribed; otherwise
+                // it is null.
+                if (dataPoint.OpcUAVariabe != null && (!dataPoint.OpcUAVariabe.Valid || dataPoint.Subscribe))
                 {
                     OPCConnection.RegisterVariable(dataPoint.OpcUAVariabe, dataPoint.Subscribe ? (TimeSpan?)dataPoint.PublishingInterval : null);
                 }

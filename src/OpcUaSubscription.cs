@@ -132,12 +132,12 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // The previous inner subscription is replaced without being removed.
             InnerSubscription = Connection.Server.AddSubscription(_publishingInterval, _displayName);
 
-            // The new monitored items are not written back into Items.Items, so the dictionary
-            // keeps the earlier ones.
+            // The new monitored items replace the earlier ones in Items.Items, so a later removal
+            // removes the live item.
             foreach (var variable in Items)
             {
                 // The publishing interval also serves as the sampling rate, matching the Add path.
-                AddMonitoredItem(variable, _publishingInterval);
+                Items.Items[variable] = AddMonitoredItem(variable, _publishingInterval);
             }
         }
 

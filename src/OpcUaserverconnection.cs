@@ -578,15 +578,15 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// <param name="variable">variable instance</param>
         public void RegisterVariable(OpcUaVariable variable, TimeSpan? updateIntervall = null)
         {
-            // Only variables that are not yet valid are resolved. An already valid variable is
-            // neither re-read nor subscribed, even when an interval is given.
+            // Only variables that are not yet valid are resolved. Any variable is subscribed when
+            // an interval is given.
             if (!variable.Valid)
             {
                 UpdateRegisteredVariables(new[] { variable });
-                if (updateIntervall.HasValue)
-                {
-                    SubscribeVariable(variable, updateIntervall.Value);
-                }
+            }
+            if (updateIntervall.HasValue)
+            {
+                SubscribeVariable(variable, updateIntervall.Value);
             }
         }
 

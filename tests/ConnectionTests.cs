@@ -411,6 +411,12 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 server.Server.SetValue(server.Measurement, 77.0);
 
                 Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 77.0), 20000));
+
+                // Removing it after the reconnect stops its updates.
+                connection.Items.Remove(measurement);
+                server.Server.SetValue(server.Measurement, 78.0);
+                Thread.Sleep(1000);
+                Assert.Equal(77.0, measurement.Value);
             }
         }
 

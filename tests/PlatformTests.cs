@@ -158,6 +158,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             measurement.TrySetPropertyValue("SUBSCRIBE", 1);
             var valve = Point(environment, pointClass, opcServer, "Valve");
             valve.NODE_ID = "ns=2;s=TestData.Valve";
+            valve.TrySetPropertyValue("SUBSCRIBE", 1);
             var missing = Point(environment, pointClass, opcServer, "/2:TestData/2:Missing");
 
             var errors = new List<string>();
@@ -184,7 +185,9 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             Assert.True(service.TryGetValue(infos[missing.UID].DataPoint, out answer));
             Assert.Equal(2000, answer.Age);
             server.Server.SetValue(server.Measurement, 30.0);
+            server.Server.SetValue(server.Valve, false);
             Assert.True(TestServer.WaitFor(() => service.TryGetValue(infos[measurement.UID].DataPoint, out answer) && Equals(answer.Value, 30.0)));
+            Assert.True(TestServer.WaitFor(() => service.TryGetValue(infos[valve.UID].DataPoint, out answer) && Equals(answer.Value, false)));
 
             plugin.Stop();
             Assert.Empty(plugin.Services);

@@ -42,6 +42,17 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.True(connection.Connected);
                 Assert.True(TestServer.WaitFor(() => connection.ServerState == ServerState.Running, 5000));
 
+                Subscription subscription = connection.AddSubscription(TimeSpan.FromMilliseconds(100));
+                var received = new ManualResetEventSlim();
+                subscription.AddItem(new MonitoredItem(subscription.DefaultItem)
+                {
+                    StartNodeId = server.Measurement,
+                    Handle = new Action<DataValue>(value => { if (Equals(value.Value, 9.0)) received.Set(); })
+                });
+                subscription.ApplyChanges();
+                server.Server.SetValue(server.Measurement, 9.0);
+                Assert.True(received.Wait(5000));
+
                 connection.Disconnect();
                 Assert.False(connection.Connected);
                 Assert.Throws<ServiceResultException>(() => new Discovery().GetEndpoints(new Uri("opc.tcp://localhost:1/none"), ref endpoints));

@@ -168,7 +168,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Client
 
         /// <summary>
         /// Uses a description from endpoint discovery as given, without the update-from-server
-        /// step, and sets neither the counter, the state reset nor the notification handler.
+        /// step, and sets neither the counter nor the state reset.
         /// </summary>
         public void Connect(EndpointDescription endpointDescription)
         {
@@ -202,6 +202,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Client
             // KeepAliveInterval is set to 1 (milliseconds in the stack), so keep-alive requests go
             // out as often as the session allows.
             _session.KeepAliveInterval = 1;
+            _session.Notification += new NotificationEventHandler(Session_Notification);
             _session.Open(SessionName, UserIdentity);
         }
         #endregion
