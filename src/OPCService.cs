@@ -415,6 +415,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                             liveValue.Value = ConvertValue(opcVariable.Value);
                             liveValue.ReadTimeStamp = opcVariable.ServerTimeStamp;
                             liveValue.Age = varInfo.Age;
+                            liveValue.SetOpcUaQuality(opcVariable.Quality);
                         }
                         else
                         {

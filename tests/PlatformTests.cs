@@ -181,7 +181,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             Assert.Equal(new[] { "Error Read variable '" + missing.UID + "'" }, errors);
 
             Assert.True(service.TryGetValue(infos[valve.UID].DataPoint, out var answer));
-            Assert.Equal(true, answer.Value);
+            Assert.Equal((true, QualityTypes.Good), (answer.Value, answer.Quality));
             Assert.True(service.TryGetValue(infos[missing.UID].DataPoint, out answer));
             Assert.Equal(2000, answer.Age);
             server.Server.SetValue(server.Measurement, 30.0);

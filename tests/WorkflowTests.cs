@@ -84,8 +84,9 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 }
             };
 
-            WorkflowInvoker.Invoke(scope, new Dictionary<string, object> { { "Connection", connection } });
+            var outputs = WorkflowInvoker.Invoke(scope, new Dictionary<string, object> { { "Connection", connection } });
 
+            Assert.True((bool)outputs["Result"]);
             Assert.Equal(21.5, server.Server.GetValue(copy).Value);
             Assert.Throws<InvalidOperationException>(() => connection.Shutdown());
         }

@@ -121,9 +121,10 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
             if (m_connection != null)
             {
                 m_connection.Shutdown();
+                success = true;
             }
 
-            // success is never set to true on this path, so Result is always false.
+            // Result is true only when a connection was started and shut down again.
             Result.Set(context, success);
         }
     }
