@@ -58,6 +58,36 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
         }
 
         [Fact]
+        public void EveryRunOfOneConnectionDefinitionCreatesItsOwnConnection()
+        {
+            // no children: the connection is still created
+            var activity = new CreateOPCUAConnection { URL = "opc.tcp://localhost:4840", ApplicationURI = "urn:workflow:app" };
+
+            var first = WorkflowInvoker.Invoke(activity);
+            var second = WorkflowInvoker.Invoke(activity);
+
+            Assert.True((bool)first["Result"]);
+            Assert.True((bool)second["Result"]);
+            Assert.NotNull(first["Connection"]);
+            Assert.NotSame(first["Connection"], second["Connection"]);
+        }
+
+        [Fact]
+        public void ScopeShutsItsConnectionDownWithNoChildrenAndWhenAChildFaults()
+        {
+            using var server = new TestServer();
+            using var connection = (OpcUaServerConnection)CreateConnection(server)["Connection"];
+            var inputs = new Dictionary<string, object> { { "Connection", connection } };
+
+            Assert.True((bool)WorkflowInvoker.Invoke(new CreateOPCUAScope(), inputs)["Result"]);
+            Assert.Throws<InvalidOperationException>(() => connection.Shutdown());
+
+            var faulting = new CreateOPCUAScope { Activities = { new AccessOpcUaVariable { Variable = new OpcUaVariable("/2:TestData/2:Missing") } } };
+            Assert.Throws<OpcUaInvalidItemException>(() => WorkflowInvoker.Invoke(faulting, inputs));
+            Assert.Throws<InvalidOperationException>(() => connection.Shutdown());
+        }
+
+        [Fact]
         public void ConfigureOutsideCreateOPCUAConnectionFailsValidation()
         {
             var scope = new CreateOPCUAScope { Activities = { new ConfigureOpcUaAnalogItem() } };

@@ -27,13 +27,6 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     public class CreateOPCUAConnection : NativeActivity<bool>, IUBIKActivity, IUBIKNestableActivity, ICyvivexPlugin
     {
         /// <summary>
-        /// Held on the activity instance rather than in workflow state, so it is shared across
-        /// executions of the same definition.
-        /// </summary>
-        OpcUaServerConnection m_connection;
-        OPCUAConfigProperty m_config;
-        
-        /// <summary>
         /// the activities that are to be processed
         /// </summary>
         [System.ComponentModel.Browsable(false)]
@@ -187,81 +180,85 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
             //take the client certificate from the argument
             this.ClientCertificate = Certificate.Get(context);
 
-            //propagation
-            m_config = new OPCUAConfigProperty();
+            //propagation; kept per execution, as the activity is shared by every run of its definition
+            OPCUAConfigProperty config = new OPCUAConfigProperty();
 
             // Optional settings are added only when set, so the connection's own defaults apply to
             // the rest. Transport profile and timeout are always added.
             if (!string.IsNullOrEmpty(SessionName))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaSessionName() { Value = SessionName });
+                config.ConfigurationEntries.Add(new OpcUaSessionName() { Value = SessionName });
             }
             if(!string.IsNullOrEmpty(URL))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaSessionUrl() { Value = URL });
+                config.ConfigurationEntries.Add(new OpcUaSessionUrl() { Value = URL });
             }
             if(!string.IsNullOrEmpty(ApplicationName))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaApplicationName() { Value = ApplicationName });
+                config.ConfigurationEntries.Add(new OpcUaApplicationName() { Value = ApplicationName });
             }
             if (!string.IsNullOrEmpty(ProductURI))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaProductUri() { Value = ProductURI });
+                config.ConfigurationEntries.Add(new OpcUaProductUri() { Value = ProductURI });
             }
             if (!string.IsNullOrEmpty(ApplicationURI))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaApplicationUri() { Value = ApplicationURI });
+                config.ConfigurationEntries.Add(new OpcUaApplicationUri() { Value = ApplicationURI });
             }
-            m_config.ConfigurationEntries.Add(new OpcUaTransportProfile() { Value = TransportProfile });
-            m_config.ConfigurationEntries.Add(new OpcUaOperationTimeout() { Value = OperationTimeOut });
+            config.ConfigurationEntries.Add(new OpcUaTransportProfile() { Value = TransportProfile });
+            config.ConfigurationEntries.Add(new OpcUaOperationTimeout() { Value = OperationTimeOut });
             if (UseBinaryEncoding)
             {
-                m_config.ConfigurationEntries.Add(new OpcUaUseBinaryEncoding() { Value = UseBinaryEncoding });
+                config.ConfigurationEntries.Add(new OpcUaUseBinaryEncoding() { Value = UseBinaryEncoding });
             }
             if (ClientCertificate != null)
             {
-                m_config.ConfigurationEntries.Add(new OpcUaClientCertificate() { Value = ClientCertificate });
+                config.ConfigurationEntries.Add(new OpcUaClientCertificate() { Value = ClientCertificate });
             }
             if (!string.IsNullOrEmpty(CertificateStoreType))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaCertificateStoreType() { Value = CertificateStoreType });
+                config.ConfigurationEntries.Add(new OpcUaCertificateStoreType() { Value = CertificateStoreType });
             }
             if (!string.IsNullOrEmpty(CertificateStorePath))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaCertificateStorePath() { Value = CertificateStorePath });
+                config.ConfigurationEntries.Add(new OpcUaCertificateStorePath() { Value = CertificateStorePath });
             }
             if (!string.IsNullOrEmpty(CertificateSubject))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaCertificateSubject() { Value = CertificateSubject });
+                config.ConfigurationEntries.Add(new OpcUaCertificateSubject() { Value = CertificateSubject });
             }
             // A security policy equal to the enum default counts as not set.
             if (SecurityPolicy != default(OpcUaSecurityPolicyType))
             {
-                m_config.ConfigurationEntries.Add(new OpcUaSecurityPolicy() { Value = SecurityPolicy });
+                config.ConfigurationEntries.Add(new OpcUaSecurityPolicy() { Value = SecurityPolicy });
             }
             // Invalid (0) is the unset value of OpcUaMessageSecurityMode, so it adds no entry.
             if (MessageSecurity != OpcUaMessageSecurityMode.Invalid)
             {
-                m_config.ConfigurationEntries.Add(new OpcUaMessageSecurity() { Value = MessageSecurity });
+                config.ConfigurationEntries.Add(new OpcUaMessageSecurity() { Value = MessageSecurity });
             }
             // A password identity is added only when both the user name and the password are
             // non-empty.
             if (!string.IsNullOrEmpty(UserName) && !string.IsNullOrEmpty(Password))
             {   
                 OpcUaPasswordIdentity pw = new OpcUaPasswordIdentity() { Username = UserName, Password = Password };
-                m_config.ConfigurationEntries.Add(pw);
+                config.ConfigurationEntries.Add(pw);
             }
 
             // Published before any child runs, so Configure activities below can find it by this
             // name.
-            context.Properties.Add("OPCUAConfigProperty", m_config);
+            context.Properties.Add("OPCUAConfigProperty", config);
 
             // schedule the first child
             if (this.Activities.Count > 0)
             {
-                // Children run one at a time, in order. With no children OnChildCompleted never
-                // fires, so no connection is created and Connection and Result stay unset.
+                // Children run one at a time, in order.
                 context.ScheduleActivity(this.Activities[0], OnChildCompleted);
+            }
+            else
+            {
+                // with no children the connection is created at once
+                OnChildCompleted(context, null);
             }
 
         }
@@ -283,18 +280,16 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
                 return;
             }
 
-            //create OPCUA connection here
-            if (m_connection == null)
-            {
-                var l = m_config.ConfigurationEntries;
-                // Variable entries are appended to the configuration list itself, so both kinds
-                // reach the constructor in a single list.
-                l.AddRange(m_config.VariableEntries);
-                m_connection = new OpcUaServerConnection(l);
-                success = true;
-            }
+            //create OPCUA connection here, each run its own
+            OPCUAConfigProperty config = (OPCUAConfigProperty)context.Properties.Find("OPCUAConfigProperty");
+            var l = config.ConfigurationEntries;
+            // Variable entries are appended to the configuration list itself, so both kinds
+            // reach the constructor in a single list.
+            l.AddRange(config.VariableEntries);
+            OpcUaServerConnection connection = new OpcUaServerConnection(l);
+            success = true;
 
-            Connection.Set(context, m_connection);
+            Connection.Set(context, connection);
             Result.Set(context, success);
         }
     }

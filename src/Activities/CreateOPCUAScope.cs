@@ -23,13 +23,6 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     public class CreateOPCUAScope : NativeActivity<bool>, IUBIKActivity, IUBIKNestableActivity, ICyvivexPlugin
     {
         /// <summary>
-        /// Stored on the activity instance, like the connection activity's field, and reused by
-        /// OnChildCompleted to shut down.
-        /// </summary>
-        OpcUaServerConnection m_connection;
-        OPCUAConnectionProperty m_config;
-        
-        /// <summary>
         /// the activities that are to be processed
         /// </summary>
         [System.ComponentModel.Browsable(false)]
@@ -75,27 +68,31 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
         /// </summary>
         protected override void Execute(NativeActivityContext context)
         {
-            m_config = new OPCUAConnectionProperty();
+            // Kept per execution: the activity is shared by every run of its definition.
+            OPCUAConnectionProperty config = new OPCUAConnectionProperty();
 
             //connection has to be given
-            m_connection = this.Connection.Get(context);
+            OpcUaServerConnection connection = this.Connection.Get(context);
             // With no connection, children still run, but nothing is published for Access
             // activities to fall back on.
-            if (m_connection != null)
+            if (connection != null)
             {
-                m_config.Connection = m_connection;
+                config.Connection = connection;
                 // Published under the name AccessOPCUAVariable looks up, then started before any
                 // child runs.
-                context.Properties.Add("OPCUAConnectionProperty", m_config);
-                m_connection.Startup();
+                context.Properties.Add("OPCUAConnectionProperty", config);
+                connection.Startup();
             }
 
             // schedule the first child
             if (this.Activities.Count > 0)
             {
-                // With no children, the connection is started but OnChildCompleted never runs, so
-                // Shutdown is never called.
-                context.ScheduleActivity(this.Activities[0], OnChildCompleted);
+                context.ScheduleActivity(this.Activities[0], OnChildCompleted, OnChildFaulted);
+            }
+            else
+            {
+                // with no children the connection is shut down at once
+                OnChildCompleted(context, null);
             }
 
         }
@@ -112,20 +109,29 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
             // completes.
             if (next < this.Activities.Count)
             {
-                context.ScheduleActivity(this.Activities[next], OnChildCompleted);
+                context.ScheduleActivity(this.Activities[next], OnChildCompleted, OnChildFaulted);
                 current.Set(context, next);
                 return;
             }
 
             //close OPCUA connection here
-            if (m_connection != null)
+            OpcUaServerConnection connection = this.Connection.Get(context);
+            if (connection != null)
             {
-                m_connection.Shutdown();
+                connection.Shutdown();
                 success = true;
             }
 
             // Result is true only when a connection was started and shut down again.
             Result.Set(context, success);
+        }
+
+        /// <summary>
+        /// A faulted child ends the scope: the connection is shut down and the fault goes on.
+        /// </summary>
+        private void OnChildFaulted(NativeActivityFaultContext context, Exception propagatedException, ActivityInstance propagatedFrom)
+        {
+            this.Connection.Get(context)?.Shutdown();
         }
     }
 }

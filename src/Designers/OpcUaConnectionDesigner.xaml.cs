@@ -325,6 +325,8 @@ namespace CYVIVEX.Interface.Module.OPCUA.Designers
             }
             catch (Exception ex)
             {
+                // an exception with no inner exception shows its own message
+                Detail = ex.Message;
                 PrintExceptionDetails(ex);
             }
         }

@@ -145,6 +145,7 @@ namespace System.Activities
         internal int PendingChildren { get; set; }
         internal bool Executed { get; set; }
         internal Action Completed { get; set; }
+        internal FaultCallback Faulted { get; set; }
 
         /// <summary>Completes once Execute returned and every scheduled child completed.</summary>
         internal void TryComplete()
@@ -159,7 +160,17 @@ namespace System.Activities
 
         internal void Run()
         {
-            Activity.InternalExecute(new NativeActivityContext(this));
+            try
+            {
+                Activity.InternalExecute(new NativeActivityContext(this));
+            }
+            catch (Exception exception)
+            {
+                // the fault reaches the fault callback of each enclosing activity, then the caller
+                for (ActivityInstance instance = this; instance.Parent != null; instance = instance.Parent)
+                    instance.Faulted?.Invoke(new NativeActivityFaultContext(instance.Parent), exception, this);
+                throw;
+            }
             Executed = true;
             TryComplete();
         }
@@ -178,6 +189,8 @@ namespace System.Activities
 
     public delegate void CompletionCallback(NativeActivityContext context, ActivityInstance completedInstance);
 
+    public delegate void FaultCallback(NativeActivityFaultContext faultContext, Exception propagatedException, ActivityInstance propagatedFrom);
+
     public class ActivityContext
     {
         internal ActivityContext(ActivityInstance instance)
@@ -188,7 +201,7 @@ namespace System.Activities
         internal ActivityInstance Instance { get; private set; }
     }
 
-    public sealed class NativeActivityContext : ActivityContext
+    public class NativeActivityContext : ActivityContext
     {
         internal NativeActivityContext(ActivityInstance instance) : base(instance)
         {
@@ -201,10 +214,10 @@ namespace System.Activities
         /// The child runs to completion after the current work returns; then the callback runs in
         /// this activity's context.
         /// </summary>
-        public ActivityInstance ScheduleActivity(Activity activity, CompletionCallback onCompleted)
+        public ActivityInstance ScheduleActivity(Activity activity, CompletionCallback onCompleted, FaultCallback onFaulted = null)
         {
             ActivityInstance parent = Instance;
-            var child = new ActivityInstance(activity, parent, parent.Work);
+            var child = new ActivityInstance(activity, parent, parent.Work) { Faulted = onFaulted };
             parent.PendingChildren++;
             child.Completed = () =>
             {
@@ -215,6 +228,12 @@ namespace System.Activities
             parent.Work.Enqueue(child.Run);
             return child;
         }
+    }
+
+    /// <summary>The context a fault callback runs in; the fault goes on to the caller.</summary>
+    public sealed class NativeActivityFaultContext : NativeActivityContext
+    {
+        internal NativeActivityFaultContext(ActivityInstance instance) : base(instance) { }
     }
 
     /// <summary>
