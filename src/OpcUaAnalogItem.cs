@@ -34,7 +34,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             set
             {
                 _engineeringUnits = value;
-                _modified[(int)Properties.EngineeringUnits] = true;
+                _modified[1 << (int)Properties.EngineeringUnits] = true;
             }
         }
 
@@ -47,7 +47,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             set
             {
                 _engineeringUnitsRange = value;
-                _modified[(int)Properties.EngineeringUnitsRange] = true;
+                _modified[1 << (int)Properties.EngineeringUnitsRange] = true;
             }
         }
 
@@ -60,7 +60,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             set
             {
                 _instrumentRange = value;
-                _modified[(int)Properties.InstrumentRange] = true;
+                _modified[1 << (int)Properties.InstrumentRange] = true;
             }
         }
         #endregion Public Properties
@@ -86,9 +86,8 @@ namespace CYVIVEX.Interface.Module.OPCUA
         public OpcUaAnalogItem(string browseName)
             : base(browseName)
         {
-            // Defaults are empty objects, not null, so ToString can read
-            // EngineeringUnits.DisplayName before the first read. Reads with a bad status or an
-            // empty value set these to null later.
+            // Defaults are empty objects, not null, before the first read. Reads with a bad status
+            // or an empty value set these to null later.
             _engineeringUnits = new OpcUaUnitInformation();
             _engineeringUnitsRange = new OpcUaRange();
             _instrumentRange = new OpcUaRange();
@@ -115,7 +114,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// </summary>
         public override string ToString()
         {
-            return base.ToString() + " " + EngineeringUnits.DisplayName;
+            return base.ToString() + " " + EngineeringUnits?.DisplayName;
         }
 
         #endregion Public Methods
@@ -218,7 +217,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     EngineeringUnits = null;
                 }
 
-                _modified[(int)Properties.EngineeringUnits] = false;
+                _modified[1 << (int)Properties.EngineeringUnits] = false;
                 return;
             }
 
@@ -238,7 +237,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     _engineeringUnitsRange = null;
                 }
 
-                _modified[(int)Properties.EngineeringUnitsRange] = false;
+                _modified[1 << (int)Properties.EngineeringUnitsRange] = false;
                 return;
             }
 
@@ -255,7 +254,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     InstrumentRange = null;
                 }
 
-                _modified[(int)Properties.InstrumentRange] = false;
+                _modified[1 << (int)Properties.InstrumentRange] = false;
                 return;
             }
 

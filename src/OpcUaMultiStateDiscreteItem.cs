@@ -34,7 +34,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             set
             {
                 _enumStrings = value;
-                _modified[(int)Properties.EnumStrings] = true;
+                _modified[1 << (int)Properties.EnumStrings] = true;
             }
         }
         #endregion Public Properties
@@ -171,7 +171,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     // The setter marks the field as modified; the next line clears the mark again,
                     // so values read from the server are never written back.
                     EnumStrings = locals.Select(e => e.Text).ToArray();
-                    _modified[(int)Properties.EnumStrings] = false;
+                    _modified[1 << (int)Properties.EnumStrings] = false;
                 }
                 // On a bad status the previous EnumStrings stay in place, including the two
                 // defaults, and the modified bit is not changed.
@@ -192,7 +192,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
             // Only written when set locally since the last read or the last successful write. The
             // strings are sent as LocalizedText without a locale.
-            if (_modified[(int)Properties.EnumStrings])
+            if (_modified[1 << (int)Properties.EnumStrings])
             {
                 valuesToWrite.Add(new WriteValue
                 {
@@ -214,7 +214,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 // Only a good status clears the mark. A failed write leaves it set, so the next
                 // write call retries it.
-                _modified[(int)Properties.EnumStrings] = false;
+                _modified[1 << (int)Properties.EnumStrings] = false;
                 return;
             }
 

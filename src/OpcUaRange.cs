@@ -58,7 +58,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 _high = value;
                 // Bits are indexed by the Properties enum value, so Low is bit 0 and High is bit
                 // 1. Reordering the enum shifts them.
-                Modified[(int)Properties.High] = true;
+                Modified[1 << (int)Properties.High] = true;
             }
         }
 
@@ -75,7 +75,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             set
             {
                 _low = value;
-                Modified[(int)Properties.Low] = true;
+                Modified[1 << (int)Properties.Low] = true;
             }
         }
 

@@ -107,7 +107,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
         /// <summary>
         /// The constructor registers the subscription on the server at once under the name
-        /// "Subscription"; only the DisplayName getter copies that name into the cache.
+        /// "Subscription", which a reconnection keeps until DisplayName is set.
         /// </summary>
         internal OpcUaSubscription(OpcUaServerConnection connection, TimeSpan publishingInterval)
         {
@@ -115,8 +115,8 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
             _publishingInterval = publishingInterval;
 
-            // The local display name stays null here until DisplayName is read or set.
-            InnerSubscription = connection.Server.AddSubscription(publishingInterval, "Subscription");
+            _displayName = "Subscription";
+            InnerSubscription = connection.Server.AddSubscription(publishingInterval, _displayName);
 
             Items = new OpcUaSubscriptionItemCollection();
 
@@ -207,17 +207,20 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
                 case Internal.SubscriptionChangeKind.Reset:
 
-                    // Entries may still be null if AddMonitoredItem threw earlier.
+                    // Entries may still be null if AddMonitoredItem threw earlier; those have no
+                    // item to remove.
                     foreach (var monitoredItem in Items.Items.Values)
                     {
-                        RemoveMonitoredItem(monitoredItem);
+                        if (monitoredItem != null)
+                            RemoveMonitoredItem(monitoredItem);
                     }
 
                     break;
 
                 case Internal.SubscriptionChangeKind.Remove:
 
-                    RemoveMonitoredItem(item);
+                    if (item != null)
+                        RemoveMonitoredItem(item);
 
                     break;
             }
@@ -260,6 +263,8 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
             if (error != null && StatusCode.IsBad(error.StatusCode))
             {
+                // the refused item leaves the subscription, so no later ApplyChanges creates it
+                InnerSubscription.RemoveItem(monitoredItem);
                 throw new OpcUaOperationFailedException("Creation of monitored data item failed", ServiceResultException.Create(error.StatusCode.Code, "Creation of data monitored item failed"));
             }
 

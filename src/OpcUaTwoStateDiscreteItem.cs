@@ -35,7 +35,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 _trueState = value;
 
-                _modified[(int)Properties.TrueState] = true;
+                _modified[1 << (int)Properties.TrueState] = true;
             }
         }
 
@@ -50,7 +50,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 _falseState = value;
 
-                _modified[(int)Properties.FalseState] = true;
+                _modified[1 << (int)Properties.FalseState] = true;
             }
         }
 
@@ -159,7 +159,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     // mark the text as matching the server.
                     FalseState = ((LocalizedText)dataValue.Value).Text;
 
-                    _modified[(int)Properties.FalseState] = false;
+                    _modified[1 << (int)Properties.FalseState] = false;
 
                     return;
                 }
@@ -170,7 +170,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 {
                     TrueState = ((LocalizedText)dataValue.Value).Text;
 
-                    _modified[(int)Properties.TrueState] = false;
+                    _modified[1 << (int)Properties.TrueState] = false;
 
                     return;
                 }
@@ -186,7 +186,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             base.RegisterWriteValueIds(valuesToWrite, connection);
 
             // Only texts changed since the last good read or write are sent.
-            if (_modified[(int)Properties.FalseState])
+            if (_modified[1 << (int)Properties.FalseState])
             {
                 var v = new WriteValue
                 {
@@ -202,7 +202,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 valuesToWrite.Add(v);
             }
 
-            if (_modified[(int)Properties.TrueState])
+            if (_modified[1 << (int)Properties.TrueState])
             {
                 var v = new WriteValue
                 {
@@ -227,14 +227,14 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             if (Opc.Ua.StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.FalseState))
             {
-                _modified[(int)Properties.FalseState] = false;
+                _modified[1 << (int)Properties.FalseState] = false;
 
                 return;
             }
 
             if (Opc.Ua.StatusCode.IsGood(statusCode) && PropertyDescriptor.Is(value.Handle, typeof(OpcUaTwoStateDiscreteItem), Properties.TrueState))
             {
-                _modified[(int)Properties.TrueState] = false;
+                _modified[1 << (int)Properties.TrueState] = false;
 
                 return;
             }

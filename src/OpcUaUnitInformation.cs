@@ -33,9 +33,8 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 _unitId = value;
 
-                // BitVector32 indexed with an int treats it as a mask, so UnitId = 0 never sets a
-                // bit and DisplayName = 1 shares the lowest bit with it.
-                Modified[(int)Properties.UnitId] = true;
+                // BitVector32 indexed with an int takes a mask, so the bit index is shifted into one.
+                Modified[1 << (int)Properties.UnitId] = true;
             }
         }
 
@@ -50,7 +49,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 // a set.
                 _displayName = value ?? string.Empty;
 
-                Modified[(int)Properties.DisplayName] = true;
+                Modified[1 << (int)Properties.DisplayName] = true;
             }
         }
 
@@ -63,7 +62,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 _description = value ?? string.Empty;
 
-                Modified[(int)Properties.Description] = true;
+                Modified[1 << (int)Properties.Description] = true;
             }
         }
 
@@ -76,7 +75,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             {
                 _namespaceUri = value ?? string.Empty;
 
-                Modified[(int)Properties.NamespaceUri] = true;
+                Modified[1 << (int)Properties.NamespaceUri] = true;
             }
         }
 

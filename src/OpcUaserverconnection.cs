@@ -159,7 +159,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// <summary>
         /// Initializes a new instance of the <see cref="CYVIVEX.Interface.Module.OPCUA.OpcUaServerConnection"/> class.
         /// </summary>
-        public OpcUaServerConnection() : this(null) { }
+        public OpcUaServerConnection() : this(new List<IOpcUaConfigurationEntry>()) { }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="CYVIVEX.Interface.Module.OPCUA.OpcUaServerConnection"/> class.

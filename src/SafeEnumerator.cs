@@ -32,10 +32,11 @@ namespace CYVIVEX.Interface.Module.OPCUA
         }
 
         /// <summary>
-        /// Realease lock
+        /// Disposes the inner enumerator and realeases the lock
         /// </summary>
         public void Dispose()
         {
+            _iterator.Dispose();
             Monitor.Exit(_lock);
         }
 

@@ -125,6 +125,14 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.Equal("Objects", connection.Browse(null).First().DisplayName);
                 Assert.Throws<InvalidOperationException>(() => connection.Startup());
             }
+
+            // without configuration entries, the properties set at runtime connect
+            using (var server = new TestServer())
+            using (var connection = new OpcUaServerConnection { Url = server.Url, ClientCertificate = TestServer.Certificate })
+            {
+                connection.Connect();
+                Assert.Equal("Objects", connection.Browse(null).First().DisplayName);
+            }
         }
 
         [Fact]
@@ -218,7 +226,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             using (var server = new TestServer())
             using (var connection = new OpcUaServerConnection(server.Configuration(
                 TestServer.Variable("2:TestData/2:Counters[2]"),
-                TestServer.Variable("2:TestData/2:ReadOnly"),
+                TestServer.Variable("2:TestData/2:ReadOnly", typeof(OpcUaAnalogItem)),
                 TestServer.Variable("2:TestData/2:Missing"))))
             {
                 connection.Startup();
@@ -229,6 +237,8 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 var readOnly = connection.Items["2:TestData/2:ReadOnly"];
                 Assert.Equal(AccessLevels.CurrentRead, readOnly.AccessLevel);
                 Assert.NotNull(readOnly.ServerTimeStamp);
+                // an analog item without engineering units
+                Assert.Equal("1 ", readOnly.ToString());
 
                 var missing = connection.Items["2:TestData/2:Missing"];
                 Assert.False(missing.Valid);
@@ -283,6 +293,15 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                     mode.EnumStrings = new[] { "Stop", "Hand", "Auto" };
                     connection.WriteVariable(mode);
                     Assert.Equal(new[] { "Stop", "Hand", "Auto" }, ((LocalizedText[])server.Server.GetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings")).Value).Select(t => t.Text));
+
+                    // texts not changed locally are not written back over the server's
+                    var falseState = new NodeId("ns=2;s=TestData.Valve.FalseState");
+                    server.Server.SetValue(falseState, new LocalizedText("Zu"));
+                    server.Server.SetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings"), new[] { new LocalizedText("Aus") });
+                    connection.WriteVariable(valve);
+                    connection.WriteVariable(mode);
+                    Assert.Equal(new LocalizedText("Zu"), server.Server.GetValue(falseState).Value);
+                    Assert.Equal(new[] { new LocalizedText("Aus") }, server.Server.GetValue(new NodeId("ns=2;s=TestData.Mode.EnumStrings")).Value);
 
                     var batchItem = connection.Items[4];
                     Assert.Equal("IPA-0425", batchItem.Value);
@@ -390,7 +409,17 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 5.0), 5000));
 
                 server.Server.RemoveNode(server.Valve);
-                Assert.Throws<OpcUaOperationFailedException>(() => subscription.Items.Add(connection.Items[1]));
+                var valve = connection.Items[1];
+                Assert.Throws<OpcUaOperationFailedException>(() => subscription.Items.Add(valve));
+                subscription.Items.Clear();
+
+                // the refused item is not created with a later item once the node is back
+                server.Server.AddVariable(new NodeId("ns=2;s=TestData"), "2:Valve", false);
+                server.Server.SetValue(server.Measurement, 6.0);
+                subscription.Items.Add(measurement);
+                Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 6.0), 5000));
+                Thread.Sleep(300);
+                Assert.Equal(true, valve.Value);
 
                 subscription.Remove();
                 Assert.Empty(connection.Subscriptions);
@@ -411,6 +440,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 server.Server.SetValue(server.Measurement, 77.0);
 
                 Assert.True(TestServer.WaitFor(() => Equals(measurement.Value, 77.0), 20000));
+                Assert.Equal("Subscription", Assert.Single(connection.Subscriptions).DisplayName);
 
                 // Removing it after the reconnect stops its updates.
                 connection.Items.Remove(measurement);

@@ -839,18 +839,20 @@ namespace CYVIVEX.Interface.Module.OPCUA.Client
 
         public void FindServers(Uri discoveryUrl, ref ApplicationDescriptionCollection servers)
         {
-            DiscoveryClient client =
-                DiscoveryClient.Create(discoveryUrl);
-
-            servers = client.FindServers(null);
+            using (DiscoveryClient client =
+                DiscoveryClient.Create(discoveryUrl))
+            {
+                servers = client.FindServers(null);
+            }
         }
 
         public void GetEndpoints(Uri discoveryUrl, ref EndpointDescriptionCollection endpoints)
         {
-            DiscoveryClient client =
-                DiscoveryClient.Create(discoveryUrl);
-
-            endpoints = client.GetEndpoints(null);
+            using (DiscoveryClient client =
+                DiscoveryClient.Create(discoveryUrl))
+            {
+                endpoints = client.GetEndpoints(null);
+            }
         }
     }
 }

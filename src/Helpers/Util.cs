@@ -98,8 +98,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Helpers
             }
             catch (KeyNotFoundException knfe)
             {
-                // Passes on the inner exception of the original, not the original itself.
-                throw new KnownKeyNotFoundException(key, "Key not found", knfe.InnerException);
+                throw new KnownKeyNotFoundException(key, "Key not found", knfe);
             }
         }
 

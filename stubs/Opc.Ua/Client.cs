@@ -370,9 +370,11 @@ namespace Opc.Ua.Client
 
         public void RemoveItem(MonitoredItem monitoredItem)
         {
+            if (monitoredItem == null)
+                throw new ArgumentNullException(nameof(monitoredItem));
             lock (_items)
             {
-                if (monitoredItem != null && _items.Remove(monitoredItem) && monitoredItem.Status.Created)
+                if (_items.Remove(monitoredItem) && monitoredItem.Status.Created)
                     _removed.Add(monitoredItem);
             }
         }

@@ -371,7 +371,7 @@ namespace Opc.Ua
     /// <summary>
     /// Asks the server at a discovery URL for its description and endpoints.
     /// </summary>
-    public class DiscoveryClient
+    public class DiscoveryClient : IDisposable
     {
         readonly Uri _url;
 
@@ -384,6 +384,9 @@ namespace Opc.Ua
         {
             return new DiscoveryClient(discoveryUrl);
         }
+
+        /// <summary>Each call reaches the server anew, so there is no channel to close.</summary>
+        public void Dispose() { }
 
         public ApplicationDescriptionCollection FindServers(StringCollection serverUris)
         {
