@@ -40,9 +40,10 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 }
             }
 
-            // CreateOPCConnection returns null when the server settings are null, when no OPC data
-            // points are left, or when the connection constructor throws. Any of these makes
-            // construction fail here, so an instance never exists without a connection.
+            // CreateOPCConnection returns null when the server settings are null or when no OPC data
+            // points are left, and throws with the cause when the connection constructor throws.
+            // Any of these makes construction fail here, so an instance never exists without a
+            // connection.
             OpcUaServerConnection connection = CreateOPCConnection(serverConfig, opcPoints);
             if (connection == null)
             {
@@ -134,7 +135,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// </summary>
         /// <param name="opcServer">OPC Server connection settings</param>
         /// <param name="dataPoints">data points to configure at the connection</param>
-        /// <returns>the created connection or null if it could not be created.</returns>
+        /// <returns>the created connection, or null without server settings or data points.</returns>
         protected OpcUaServerConnection CreateOPCConnection(IOPCServer opcServer, List<IOPCDataPointConfiguration> dataPoints)
         {
             // An empty data point list yields null rather than a connection with only session
@@ -151,15 +152,15 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     }
                 }
 
-                // Any exception from the connection constructor is swallowed; the caller only sees
-                // null.
+                // An exception from the connection constructor is passed on as the cause.
                 try
                 {
                     return new OpcUaServerConnection(configuration);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     // connection could not be created
+                    throw new ArgumentNullException("OPC connection could not be created.", e);
                 }
             }
             return null;
@@ -298,8 +299,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     catch (Exception e)
                     {
                         // On failure the error names the data point UID when a matching
-                        // VariableInfo is found, and the browse name otherwise.
-                        VariableInfo varInfo = FindVariableInfo(dataPoint.OpcUAVariabe);
+                        // VariableInfo is found, and the browse name otherwise. A point without a
+                        // variable is named by its own VariableInfo.
+                        VariableInfo varInfo = dataPoint.OpcUAVariabe != null ? FindVariableInfo(dataPoint.OpcUAVariabe) : value;
                         InternalOnServiceError(string.Format("Error Read variable '{0}'",
                             (varInfo != null) ? varInfo.DataPoint.UID.ToString() : dataPoint.OpcUAVariabe.BrowseName), e);
                         if (varInfo != null)

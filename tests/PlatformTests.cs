@@ -160,6 +160,8 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             valve.NODE_ID = "ns=2;s=TestData.Valve";
             valve.TrySetPropertyValue("SUBSCRIBE", 1);
             var missing = Point(environment, pointClass, opcServer, "/2:TestData/2:Missing");
+            // its variable goes to the first point of the same name, so it has none
+            var twin = Point(environment, pointClass, opcServer, "/2:TestData/2:Missing");
 
             var errors = new List<string>();
             var plugin = new OPCLiveValueServer { Environment = environment };
@@ -178,7 +180,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.InRange(value.ReadTimeStamp.Value, before, DateTime.UtcNow);
             }
             Assert.Null(infos[missing.UID].Value);
-            Assert.Equal(new[] { "Error Read variable '" + missing.UID + "'" }, errors);
+            Assert.Equal(new[] { "Error Read variable '" + missing.UID + "'", "Error Read variable '" + twin.UID + "'" }, errors);
 
             Assert.True(service.TryGetValue(infos[valve.UID].DataPoint, out var answer));
             Assert.Equal((true, QualityTypes.Good), (answer.Value, answer.Quality));
