@@ -207,20 +207,17 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
                 case Internal.SubscriptionChangeKind.Reset:
 
-                    // Entries may still be null if AddMonitoredItem threw earlier; those have no
-                    // item to remove.
+                    // Entries may still be null if AddMonitoredItem threw earlier.
                     foreach (var monitoredItem in Items.Items.Values)
                     {
-                        if (monitoredItem != null)
-                            RemoveMonitoredItem(monitoredItem);
+                        RemoveMonitoredItem(monitoredItem);
                     }
 
                     break;
 
                 case Internal.SubscriptionChangeKind.Remove:
 
-                    if (item != null)
-                        RemoveMonitoredItem(item);
+                    RemoveMonitoredItem(item);
 
                     break;
             }
@@ -272,10 +269,14 @@ namespace CYVIVEX.Interface.Module.OPCUA
         }
 
         /// <summary>
-        /// Throws OpcUaOperationFailedException when the server call fails.
+        /// Throws OpcUaOperationFailedException when the server call fails. A null item, the
+        /// placeholder of one whose creation failed, has nothing to remove.
         /// </summary>
         private void RemoveMonitoredItem(MonitoredItem monitoredItem)
         {
+            if (monitoredItem == null)
+                return;
+
             try
             {
                 InnerSubscription.RemoveItem(monitoredItem);
