@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// <summary>
         /// the variable that can be read and written to
         /// </summary>
-        OpcUaVariable OpcUAVariabe { get; }
+        OpcUaVariable OpcUaVariable { get; }
 
         /// <summary>
         /// is the data point registered

@@ -49,10 +49,10 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// </summary>
         public bool Subscribe
         {
-            get { return this.GetSubscribeInterval > 0; }
+            get { return this.SubscribeInterval > 0; }
         }
 
-        private int GetSubscribeInterval
+        private int SubscribeInterval
         {
             get
             {
@@ -80,7 +80,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// </summary>
         public TimeSpan PublishingInterval
         {
-            get { return this.GetSubscribeInterval > 0 ? TimeSpan.FromSeconds(this.GetSubscribeInterval) : TimeSpan.Zero; }
+            get { return this.SubscribeInterval > 0 ? TimeSpan.FromSeconds(this.SubscribeInterval) : TimeSpan.Zero; }
         }
         public virtual bool AutoRead { get { return true; } }
 
@@ -135,7 +135,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         /// <summary>
         /// Runtime state kept per data point. It is not persisted to the wrapped content.
         /// </summary>
-        public OpcUaVariable OpcUAVariabe { get; set; }
+        public OpcUaVariable OpcUaVariable { get; set; }
         public bool Registered { get; set; }
         #region IDataPointConfiguration Members
 

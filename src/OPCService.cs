@@ -289,11 +289,11 @@ namespace CYVIVEX.Interface.Module.OPCUA
                         }
 
                         // ... and finally read the server connection.
-                        OPCConnection.ReadVariable(dataPoint.OpcUAVariabe);
+                        OPCConnection.ReadVariable(dataPoint.OpcUaVariable);
                         // ConvertValue turns float into double. The timestamp is the server
                         // timestamp of the variable, not the local read time.
-                        liveValue = new OPCDataValue() { Value = ConvertValue(dataPoint.OpcUAVariabe.Value), ReadTimeStamp = dataPoint.OpcUAVariabe.ServerTimeStamp };
-                        ((OPCDataValue)liveValue).SetOpcUaQuality(dataPoint.OpcUAVariabe.Quality);
+                        liveValue = new OPCDataValue() { Value = ConvertValue(dataPoint.OpcUaVariable.Value), ReadTimeStamp = dataPoint.OpcUaVariable.ServerTimeStamp };
+                        ((OPCDataValue)liveValue).SetOpcUaQuality(dataPoint.OpcUaVariable.Quality);
                         return liveValue;
                     }
                     catch (Exception e)
@@ -301,9 +301,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
                         // On failure the error names the data point UID when a matching
                         // VariableInfo is found, and the browse name otherwise. A point without a
                         // variable is named by its own VariableInfo.
-                        VariableInfo varInfo = dataPoint.OpcUAVariabe != null ? FindVariableInfo(dataPoint.OpcUAVariabe) : value;
+                        VariableInfo varInfo = dataPoint.OpcUaVariable != null ? FindVariableInfo(dataPoint.OpcUaVariable) : value;
                         InternalOnServiceError(string.Format("Error Read variable '{0}'",
-                            (varInfo != null) ? varInfo.DataPoint.UID.ToString() : dataPoint.OpcUAVariabe.BrowseName), e);
+                            (varInfo != null) ? varInfo.DataPoint.UID.ToString() : dataPoint.OpcUaVariable.BrowseName), e);
                         if (varInfo != null)
                         {
                             // Setting Age to 1000 marks the value as old, so the base service does
@@ -369,7 +369,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 VariableInfo varInfo = FindVariableInfo(item);
                 if (varInfo != null)
                 {
-                    (varInfo.DataPoint as OPCDataPointWrapper).OpcUAVariabe = item;
+                    (varInfo.DataPoint as OPCDataPointWrapper).OpcUaVariable = item;
                 }
             }
             base.Startup();
@@ -390,7 +390,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             OPCDataValue liveValue = null;
             if (dataPoint is IOPCDataPointConfiguration)
             {
-                OpcUaVariable opcVariable = (dataPoint as IOPCDataPointConfiguration).OpcUAVariabe;
+                OpcUaVariable opcVariable = (dataPoint as IOPCDataPointConfiguration).OpcUaVariable;
                 // if data point has an assigned variabe
                 if (opcVariable != null)
                 {
@@ -443,9 +443,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
                 // Variables not yet marked Valid, or to be subscribed, are registered. The
                 // publishing interval is passed only when the point is to be subscribed; otherwise
                 // it is null.
-                if (dataPoint.OpcUAVariabe != null && (!dataPoint.OpcUAVariabe.Valid || dataPoint.Subscribe))
+                if (dataPoint.OpcUaVariable != null && (!dataPoint.OpcUaVariable.Valid || dataPoint.Subscribe))
                 {
-                    OPCConnection.RegisterVariable(dataPoint.OpcUAVariabe, dataPoint.Subscribe ? (TimeSpan?)dataPoint.PublishingInterval : null);
+                    OPCConnection.RegisterVariable(dataPoint.OpcUaVariable, dataPoint.Subscribe ? (TimeSpan?)dataPoint.PublishingInterval : null);
                 }
             }
         }

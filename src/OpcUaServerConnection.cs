@@ -642,7 +642,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             // its variable back.
             for (int i = 0; i < navigationInfos.Count; ++i)
             {
-                var var = (OpcUaVariable)browsePaths[i].Handle;
+                var variable = (OpcUaVariable)browsePaths[i].Handle;
                 if (StatusCode.IsGood(navigationInfos[i].StatusCode))
                 {
                     var nav = navigationInfos[i];
@@ -650,15 +650,15 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     {
                         // Only the first target is used when a browse path resolves to several
                         // nodes.
-                        var.NodeId = nav.Targets[0].TargetId;
-                        var.Initialize(Server);
+                        variable.NodeId = nav.Targets[0].TargetId;
+                        variable.Initialize(Server);
                         continue;
                     }
                 }
 
                 // A failed status or a path with no targets clears the NodeId, which leaves the
                 // variable unresolved instead of keeping an old node.
-                var.NodeId = null;
+                variable.NodeId = null;
             }
             for (int i = 0; i < easyItems.Count; ++i)
             {
@@ -812,9 +812,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     if (variable.NodeId == null)
                         throw new ArgumentException("Variable must have a valid NodeId");
 
-                    ReadValueIdCollection tmp = new ReadValueIdCollection();
-                    variable.RegisterReadValueIds(tmp, Server);
-                    foreach (ReadValueId v in tmp)
+                    ReadValueIdCollection variableReadIds = new ReadValueIdCollection();
+                    variable.RegisterReadValueIds(variableReadIds, Server);
+                    foreach (ReadValueId v in variableReadIds)
                     {
                         readIds.Add(v);
                         // The variable is added once for every id it registered, which keeps
@@ -909,9 +909,9 @@ namespace CYVIVEX.Interface.Module.OPCUA
                     if (variable.NodeId == null)
                         throw new ArgumentException("Variable must have a valid NodeId");
 
-                    WriteValueCollection tmp = new WriteValueCollection();
-                    variable.RegisterWriteValueIds(tmp, Server);
-                    foreach (WriteValue v in tmp)
+                    WriteValueCollection variableValues = new WriteValueCollection();
+                    variable.RegisterWriteValueIds(variableValues, Server);
+                    foreach (WriteValue v in variableValues)
                     {
                         values.Add(v);
                         varList.Add(variable);

@@ -150,13 +150,13 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
             if (connection != null)
             {
-                var innerSubcription = InnerSubscription;
+                var innerSubscription = InnerSubscription;
 
-                if (innerSubcription != null)
+                if (innerSubscription != null)
                 {
                     try
                     {
-                        connection.Server.RemoveSubscription(innerSubcription);
+                        connection.Server.RemoveSubscription(innerSubscription);
 
                         // Cleared only after a successful server removal; on failure the exception
                         // leaves Connection and InnerSubscription set.

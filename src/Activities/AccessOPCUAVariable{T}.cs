@@ -64,7 +64,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
         protected override void Execute(NativeActivityContext context)
         {
             bool success = false;
-            object magicvalue = null;
+            object variableValue = null;
 
             //get the server connection
             OpcUaServerConnection conn = this.Connection.Get(context);
@@ -102,7 +102,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
                     }
                     // After either a read or a write, Value is replaced with what the variable now
                     // holds.
-                    magicvalue = variable.Value;
+                    variableValue = variable.Value;
                     success = true;
                     // Quality stays unset when there is no connection or no variable.
                     Quality.Set(context, variable.Quality);
@@ -110,7 +110,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
             }
             // On failure this overwrites the incoming Value with null, so a caller's write value
             // is lost and Result is false.
-            Value.Set(context, magicvalue);
+            Value.Set(context, variableValue);
             Result.Set(context, success);
         }
     }

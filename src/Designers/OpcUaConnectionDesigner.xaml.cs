@@ -199,12 +199,12 @@ namespace CYVIVEX.Interface.Module.OPCUA.Designers
                 // added.
                 if (!string.IsNullOrEmpty(Convert.ToString(ModelItem.Properties["UserName"].Value)) && !string.IsNullOrEmpty(Convert.ToString(ModelItem.Properties["Password"].Value)))
                 {
-                    var OpcUaPasswordIdentity = new OpcUaPasswordIdentity
+                    var identity = new OpcUaPasswordIdentity
                     {
                         Username = Convert.ToString(ModelItem.Properties["UserName"].Value),
                         Password = Convert.ToString(ModelItem.Properties["Password"].Value)
                     };
-                    m_config.ConfigurationEntries.Add(OpcUaPasswordIdentity);
+                    m_config.ConfigurationEntries.Add(identity);
                 }
 
                 // Same list instance, not a copy: AddRange also grows
@@ -225,9 +225,9 @@ namespace CYVIVEX.Interface.Module.OPCUA.Designers
                 RootNodes.Clear();
 
                 // A null node browses from the server's root level.
-                foreach (var bro in m_connection.Browse(null))
+                foreach (var browsedNode in m_connection.Browse(null))
                 {
-                    NodeViewModel node = new NodeViewModel(bro, m_connection);
+                    NodeViewModel node = new NodeViewModel(browsedNode, m_connection);
                     RootNodes.Add(node);
                 }
             }
@@ -257,17 +257,17 @@ namespace CYVIVEX.Interface.Module.OPCUA.Designers
 
                 if (ex.InnerException is ServiceResultException)
                 {
-                    ServiceResultException var = (ServiceResultException)ex.InnerException;
+                    ServiceResultException serviceResultException = (ServiceResultException)ex.InnerException;
                     // The null-conditional keeps a missing InnerResult from throwing; appending
                     // null adds nothing.
-                    Detail += ((var.InnerResult)?.ToString()); 
+                    Detail += ((serviceResultException.InnerResult)?.ToString()); 
 
-                    if (var.InnerResult != null)
+                    if (serviceResultException.InnerResult != null)
                     {
                         Detail += System.Environment.NewLine;
 
                         // More debug information
-                        Detail += var.InnerResult.AdditionalInfo;
+                        Detail += serviceResultException.InnerResult.AdditionalInfo;
                     }
 
                     Detail += System.Environment.NewLine;

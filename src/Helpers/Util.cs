@@ -215,18 +215,18 @@ namespace CYVIVEX.Interface.Module.OPCUA.Helpers
         public static Array ConvertArray<TFromType, TToType>(Array source, Func<TFromType, TToType> convert)
         {
             var rank = source.Rank;
-            var llb = new int[rank];
-            var llen = new int[rank];
+            var lowerBounds = new int[rank];
+            var lengths = new int[rank];
             for (var i = 0; i < rank; i++)
             {
-                llb[i] = source.GetLowerBound(i);
-                llen[i] = source.GetLength(i);
+                lowerBounds[i] = source.GetLowerBound(i);
+                lengths[i] = source.GetLength(i);
             }
-            var target = Array.CreateInstance(typeof(TToType), llen, llb);
-            var llarray = new int[rank];
+            var target = Array.CreateInstance(typeof(TToType), lengths, lowerBounds);
+            var index = new int[rank];
             // A rank of zero cannot occur for a real array; the guard keeps rank - 1 non-negative.
             if (rank>0)
-                ConvertArrayElements(source, target, rank - 1, ref llarray, llb, llen, convert);
+                ConvertArrayElements(source, target, rank - 1, ref index, lowerBounds, lengths, convert);
             return target;
         }
 
