@@ -23,13 +23,11 @@ namespace CYVIVEX.Interface.Module.OPCUA
 
             foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
             {
-                {
-                    // A type is listed when any interface it implements derives from IUBIKActivity
-                    // or IUBIKNestableActivity. Interfaces themselves that extend these also
-                    // match, because GetInterfaces returns their base interfaces.
-                    if (type.GetInterfaces().Any(x => typeof(IUBIKActivity).IsAssignableFrom(x) || typeof(IUBIKNestableActivity).IsAssignableFrom(x)))
-                        activities.Add(type);
-                }
+                // A type is listed when any interface it implements derives from IUBIKActivity
+                // or IUBIKNestableActivity. Interfaces themselves that extend these also
+                // match, because GetInterfaces returns their base interfaces.
+                if (type.GetInterfaces().Any(x => typeof(IUBIKActivity).IsAssignableFrom(x) || typeof(IUBIKNestableActivity).IsAssignableFrom(x)))
+                    activities.Add(type);
             }
             // Sorted by simple type name with culture-sensitive CompareTo, so types with the same
             // name in different namespaces keep no defined order.

@@ -93,9 +93,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             // No session is opened here; the connection connects in Startup, so this always
             // reports success.
-            bool connected = true;
-
-            return connected;
+            return true;
         }
 
         /// <summary>
@@ -106,9 +104,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             // The session is not closed here; that happens in Shutdown, so this always reports
             // success.
-            bool closed = true;
-
-            return closed;
+            return true;
         }
 
         /// <summary>

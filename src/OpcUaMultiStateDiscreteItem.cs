@@ -62,7 +62,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             _enumStrings = new[] { "False", "True" };
             // Until the server's EnumStrings are read, the item behaves as a two-state boolean
             // with value 0, which ToString shows as "False".
-            _value = (int)0;
+            _value = 0;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
         {
             // initialize with default values.
             _enumStrings = new[] { "False", "True" };
-            _value = (int)0;
+            _value = 0;
         }
 
         #endregion ctr

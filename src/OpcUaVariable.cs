@@ -240,8 +240,7 @@ namespace CYVIVEX.Interface.Module.OPCUA
             var eh = ValueChanged;
             if (eh != null)
             {
-                var ea = new VariableEventArgs(this);
-                eh(this, ea);
+                eh(this, new VariableEventArgs(this));
             }
         }
 

@@ -21,7 +21,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(AccessOpcUaAnalogItem))]
     [ExportMetadata("Name", "AccessOPCUaAnalogItem")]
     [ExportMetadata("Description", "OPC UA Variable Access for Analog items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class AccessOpcUaAnalogItem : AccessOPCUAVariable<OpcUaAnalogItem>, ICyvivexPlugin
     {

@@ -21,7 +21,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(AccessOpcUaDiscreteItem))]
     [ExportMetadata("Name", "AccessOpcUaDiscreteItem")]
     [ExportMetadata("Description", "OPC UA Variable Access for discret items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class AccessOpcUaDiscreteItem : AccessOPCUAVariable<OpcUaDiscreteItem>, ICyvivexPlugin
     {

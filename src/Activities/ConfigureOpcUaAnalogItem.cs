@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(ConfigureOpcUaAnalogItem))]
     [ExportMetadata("Name", "ConfigureOpcUaAnalogItem")]
     [ExportMetadata("Description", "OPC UA Variable Configuration for Analog items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class ConfigureOpcUaAnalogItem : ConfigureOPCUAVariable<OpcUaAnalogItem>, ICyvivexPlugin
     {

@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(ConfigureOpcUaDiscreteItem))]
     [ExportMetadata("Name", "ConfigureOpcUaDiscreteItem")]
     [ExportMetadata("Description", "OPC UA Variable Configuration for discret items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class ConfigureOpcUaDiscreteItem : ConfigureOPCUAVariable<OpcUaDiscreteItem>, ICyvivexPlugin
     {

@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(ConfigureOpcUaMultiStateDiscreteItem))]
     [ExportMetadata("Name", "ConfigureOpcUaMultiStateDiscreteItem")]
     [ExportMetadata("Description", "OPC UA Variable Configuration for multistate discret items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class ConfigureOpcUaMultiStateDiscreteItem : ConfigureOPCUAVariable<OpcUaMultiStateDiscreteItem>, ICyvivexPlugin
     {

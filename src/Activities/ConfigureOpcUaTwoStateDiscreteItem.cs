@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(ConfigureOpcUaTwoStateDiscreteItem))]
     [ExportMetadata("Name", "ConfigureOpcUaTwoStateDiscreteItem")]
     [ExportMetadata("Description", "OPC UA Variable Configuration for 2 state discret items")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class ConfigureOpcUaTwoStateDiscreteItem : ConfigureOPCUAVariable<OpcUaTwoStateDiscreteItem>, ICyvivexPlugin
     {

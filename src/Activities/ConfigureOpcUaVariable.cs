@@ -20,7 +20,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(ConfigureOpcUaVariable))]
     [ExportMetadata("Name", "ConfigureOpcUaVariable")]
     [ExportMetadata("Description", "OPC UA Variable Configuration")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class ConfigureOpcUaVariable : ConfigureOPCUAVariable<OpcUaVariable>, ICyvivexPlugin
     {

@@ -22,7 +22,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(CreateOPCUAConnection))]
     [ExportMetadata("Name", "CreateOPCUAConnection")]
     [ExportMetadata("Description", "Creation of OPCUA Connection")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class CreateOPCUAConnection : NativeActivity<bool>, IUBIKActivity, IUBIKNestableActivity, ICyvivexPlugin
     {
@@ -268,7 +268,6 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
         /// </summary>
         private void OnChildCompleted(NativeActivityContext context, ActivityInstance completed)
         {
-            bool success = false;
             int idx = this.current.Get(context);
             int next = idx + 1;
             // Example: with 3 children, completions at idx 0 and 1 schedule children 1 and 2, and
@@ -282,15 +281,13 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
 
             //create OPCUA connection here, each run its own
             OPCUAConfigProperty config = (OPCUAConfigProperty)context.Properties.Find("OPCUAConfigProperty");
-            var l = config.ConfigurationEntries;
             // Variable entries are appended to the configuration list itself, so both kinds
             // reach the constructor in a single list.
-            l.AddRange(config.VariableEntries);
-            OpcUaServerConnection connection = new OpcUaServerConnection(l);
-            success = true;
+            config.ConfigurationEntries.AddRange(config.VariableEntries);
+            OpcUaServerConnection connection = new OpcUaServerConnection(config.ConfigurationEntries);
 
             Connection.Set(context, connection);
-            Result.Set(context, success);
+            Result.Set(context, true);
         }
     }
 }

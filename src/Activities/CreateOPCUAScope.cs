@@ -18,7 +18,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Activities
     [ExportMetadata("Type", typeof(CreateOPCUAScope))]
     [ExportMetadata("Name", "CreateOPCUAScope")]
     [ExportMetadata("Description", "Creation of OPCUA Scope")]
-    [ExportMetadata("Version", (int)1)]
+    [ExportMetadata("Version", 1)]
     [ExportMetadata("Company", "Fentalin GmbH")]
     public class CreateOPCUAScope : NativeActivity<bool>, IUBIKActivity, IUBIKNestableActivity, ICyvivexPlugin
     {

@@ -162,7 +162,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Client
             // start from zero and Unknown.
             ServerState = ServerState.Unknown;
 
-            _session.Notification += new NotificationEventHandler(Session_Notification);
+            _session.Notification += Session_Notification;
             _session.Open(SessionName, UserIdentity);
         }
 
@@ -202,7 +202,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Client
             // KeepAliveInterval is set to 1 (milliseconds in the stack), so keep-alive requests go
             // out as often as the session allows.
             _session.KeepAliveInterval = 1;
-            _session.Notification += new NotificationEventHandler(Session_Notification);
+            _session.Notification += Session_Notification;
             _session.Open(SessionName, UserIdentity);
         }
         #endregion
