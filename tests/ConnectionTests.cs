@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CYVIVEX.Interface.Module.OPCUA.Tests
 {
-    /// <summary>Jobs 1 to 10: OpcUaServerConnection against the stand-in server.</summary>
+    /// <summary>OpcUaServerConnection against the stand-in server.</summary>
     public class ConnectionTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CYVIVEX.Interface.Module.OPCUA.Tests
 {
-    /// <summary>Job 12: the helpers the connection rests on.</summary>
+    /// <summary>The helpers the connection rests on.</summary>
     public class HelperTests
     {
         [Fact]

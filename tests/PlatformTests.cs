@@ -15,7 +15,7 @@ using Xunit;
 
 namespace CYVIVEX.Interface.Module.OPCUA.Tests
 {
-    /// <summary>Jobs 18 to 22: the plug-ins as the platform's hosts load and run them.</summary>
+    /// <summary>The plug-ins as the platform's hosts load and run them.</summary>
     public class PlatformTests
     {
         static readonly Guid ServerClassUid = new Guid("E6C28658-A228-46B8-A2AD-96375D7E3A8D");

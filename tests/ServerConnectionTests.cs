@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CYVIVEX.Interface.Module.OPCUA.Tests
 {
-    /// <summary>Job 11: the other public calls of the lower-level ServerConnection.</summary>
+    /// <summary>The other public calls of the lower-level ServerConnection.</summary>
     public class ServerConnectionTests
     {
         static ServerConnection Connected(TestServer server)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CYVIVEX.Interface.Module.OPCUA.Tests
 {
-    /// <summary>Jobs 13 to 17: the workflow activities, run by the invoker against the stand-in server.</summary>
+    /// <summary>The workflow activities, run by the invoker against the stand-in server.</summary>
     public class WorkflowTests
     {
         const string CopyPath = "/2:Copy";
