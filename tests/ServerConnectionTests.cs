@@ -26,6 +26,20 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
             return connection;
         }
 
+        /// <summary>Sets the measurement on the server and waits for it at a monitored item's handle.</summary>
+        static bool ChangeReachesItemHandle(Subscription subscription, TestServer server, double newValue)
+        {
+            var received = new ManualResetEventSlim();
+            subscription.AddItem(new MonitoredItem(subscription.DefaultItem)
+            {
+                StartNodeId = server.Measurement,
+                Handle = new Action<DataValue>(value => { if (Equals(value.Value, newValue)) received.Set(); })
+            });
+            subscription.ApplyChanges();
+            server.Server.SetValue(server.Measurement, newValue);
+            return received.Wait(5000);
+        }
+
         [Fact]
         public void DiscoveryFindsTheServerAndItsEndpointConnects()
         {
@@ -43,15 +57,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 Assert.True(TestServer.WaitFor(() => connection.ServerState == ServerState.Running, 5000));
 
                 Subscription subscription = connection.AddSubscription(TimeSpan.FromMilliseconds(100));
-                var received = new ManualResetEventSlim();
-                subscription.AddItem(new MonitoredItem(subscription.DefaultItem)
-                {
-                    StartNodeId = server.Measurement,
-                    Handle = new Action<DataValue>(value => { if (Equals(value.Value, 9.0)) received.Set(); })
-                });
-                subscription.ApplyChanges();
-                server.Server.SetValue(server.Measurement, 9.0);
-                Assert.True(received.Wait(5000));
+                Assert.True(ChangeReachesItemHandle(subscription, server, 9.0));
 
                 connection.Disconnect();
                 Assert.False(connection.Connected);
@@ -135,15 +141,7 @@ namespace CYVIVEX.Interface.Module.OPCUA.Tests
                 connection.ModifySubscription(subscription, 100);
                 Assert.Equal(100, subscription.PublishingInterval);
 
-                var received = new ManualResetEventSlim();
-                subscription.AddItem(new MonitoredItem(subscription.DefaultItem)
-                {
-                    StartNodeId = server.Measurement,
-                    Handle = new Action<DataValue>(value => { if (Equals(value.Value, 8.0)) received.Set(); })
-                });
-                subscription.ApplyChanges();
-                server.Server.SetValue(server.Measurement, 8.0);
-                Assert.True(received.Wait(5000));
+                Assert.True(ChangeReachesItemHandle(subscription, server, 8.0));
 
                 connection.RemoveSubscription(subscription);
                 Assert.Empty(connection.Session.Subscriptions);
